@@ -1,0 +1,3 @@
+namespace NordeTra;
+
+internal enum MetaKind { None, Image, Svg, Pdf, Media }
