@@ -269,7 +269,7 @@ internal static class Actions {
     }
 
     // Fusionne les pages (groupées par fichier), journalise, gère l'erreur. Utilisé par la fenêtre PDF.
-    public static ExecResult MergeAndLog(IReadOnlyList<PageRef> pages, AppSettings s, string name, Action<LogEntry> log, ProgressSink? sink = null) {
+    public static ExecResult MergeAndLog(IReadOnlyList<PageItem> pages, AppSettings s, string name, Action<LogEntry> log, ProgressSink? sink = null) {
         sink?.Begin?.Invoke(Lx.T("prog_merge"), name + ".pdf");
         sink?.Cancellable?.Invoke(false); // fusion PDF non annulable (opération indivisible)
         var outputs = new List<string>();

@@ -36,7 +36,7 @@ public partial class MessageDialog
 
     /// <summary>Message d'information (un seul bouton).</summary>
     public static void Info(Window? owner, string title, string message)
-        => Show(owner, title, message, Lx.T("ui_ok"), null);
+        => Show(owner, title, message, Lx.T("btn_ok"), null);
 
     /// <summary>Question à deux choix. Retourne true si le premier bouton est choisi.</summary>
     public static bool Ask(Window? owner, string title, string message,

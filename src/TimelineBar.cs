@@ -173,7 +173,7 @@ public sealed class TimelineBar : FrameworkElement
             if (x2 - x1 > 25)
             {
                 var t = new FormattedText($"{i + 1}", CultureInfo.InvariantCulture, FlowDirection.LeftToRight,
-                    new Typeface(Fonts.Inter), 12, Theme.Brush("Text"), VisualTreeHelper.GetDpi(this).PixelsPerDip);
+                    new Typeface(Fonts.Inter, FontStyles.Normal, FontWeights.Normal, FontStretches.Normal), 12, Theme.Brush("Text"), VisualTreeHelper.GetDpi(this).PixelsPerDip);
                 dc.DrawText(t, new Point((x1 + x2) / 2 - t.Width / 2, 44 - t.Height / 2));
             }
         }

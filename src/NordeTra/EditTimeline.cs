@@ -123,7 +123,7 @@ public sealed class EditTimeline : FrameworkElement
 
     static string Time(double t) { var s = TimeSpan.FromSeconds(Math.Max(0, t)); return s.ToString(t >= 3600 ? @"h\:mm\:ss" : @"m\:ss"); }
 
-    FormattedText Label(string text, double size, Brush brush) => new(text, CultureInfo.InvariantCulture, FlowDirection.LeftToRight, new Typeface(Fonts.Inter), size, brush, VisualTreeHelper.GetDpi(this).PixelsPerDip);
+    FormattedText Label(string text, double size, Brush brush) => new(text, CultureInfo.InvariantCulture, FlowDirection.LeftToRight, new Typeface(Fonts.Inter, FontStyles.Normal, FontWeights.Normal, FontStretches.Normal), size, brush, VisualTreeHelper.GetDpi(this).PixelsPerDip);
 
     protected override void OnRender(DrawingContext dc)
     {

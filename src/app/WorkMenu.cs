@@ -260,7 +260,7 @@ return;
 }
 NativeMethods.GetCursorPos(out var c);
 isOptions=wantOptions;
-var w=new WheelWindow(null,items,settings,log,canvasUnderCursor:true,
+var w=new WheelWindow(null,items,settings,log,dragMode:true,
 wantOptions?Lx.T("wheel_options"):Lx.T("wheel_convert"),selection);
 wheel=w;
 DragThumbWindow? th=null;

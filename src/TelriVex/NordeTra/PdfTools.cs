@@ -86,7 +86,7 @@ namespace NordeTra
             return s.Trim().TrimEnd('.').Trim();
         }
 
-        public static string Merge(IReadOnlyList<PageRef> pages, AppSettings s, string outputName)
+        public static string Merge(IReadOnlyList<PageItem> pages, AppSettings s, string outputName)
         {
             if (pages.Count == 0) throw new InvalidOperationException(Lx.T("pdf_nopages_merge"));
             string name = SanitizeName(outputName ?? "");

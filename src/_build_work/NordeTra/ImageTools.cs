@@ -1,4 +1,3 @@
-using NordeTra.Properties;
 using ImageMagick;
 using System;
 using System.Collections.Generic;
@@ -230,7 +229,7 @@ internal static class ImageTools
     }
 
     /// <summary>(octets d’origine, octets produits par l’outil) d’un élément. Octets calculés.</summary>
-    public static (long Bytes, long Out, bool Unchanged) Estimate(string src, string key, AppSettings s,
+    public static (long Before, long After, bool AlreadySmaller) Estimate(string src, string key, AppSettings s,
         ImageSession? session)
     {
         var r = Render(src, key, s, session);
