@@ -64,7 +64,7 @@ public partial class UpdateDialog : Window
             try
             {
                 System.Diagnostics.Process.Start(
-                    new System.Diagnostics.ProcessStartInfo("https://www.convert-app.example/") { UseShellExecute = true });
+                    new System.Diagnostics.ProcessStartInfo(AppInfo.SiteUrl) { UseShellExecute = true });
             }
             catch
             {

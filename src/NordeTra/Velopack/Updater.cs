@@ -27,7 +27,7 @@ namespace NordeTra
         static readonly SemaphoreSlim netWake = new(0);
 
         private static Velopack.UpdateManager Manager =>
-            mgr ??= new Velopack.UpdateManager("https://download.product.example/app/updates");
+            mgr ??= new Velopack.UpdateManager(AppInfo.UpdateUrl);
 
         /// <summary>Vrai si l'application tourne depuis un package Velopack (installée via le setup).</summary>
         public static bool IsInstalled
@@ -154,13 +154,13 @@ namespace NordeTra
                 using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(5) };
                 http.DefaultRequestHeaders.UserAgent.ParseAdd("NordeTra/" + AppInfo.VersionNumber);
                 var json = await http.GetStringAsync(
-                    "https://download.product.example/app/nouveautes.json");
+                    AppInfo.NewsUrl);
                 using var doc = JsonDocument.Parse(json);
                 var root = doc.RootElement;
                 string version = root.TryGetProperty("version", out var v) ? (v.GetString() ?? "") : "";
                 string url = root.TryGetProperty("url", out var u)
-                    ? (u.GetString() ?? "https://www.product.example/")
-                    : "https://www.product.example/";
+                    ? (u.GetString() ?? AppInfo.SiteUrl)
+                    : AppInfo.SiteUrl;
                 var items = new System.Collections.Generic.List<string>();
                 string key = Lx.Lang == "en" ? "items_en" : "items_fr";
                 if (!root.TryGetProperty(key, out var arr))
