@@ -16,14 +16,14 @@ internal static class AboutData
         new("ImageMagick (Magick.NET)", "14.17.1", En ? "HEIC, AVIF and ICO images" : "Images HEIC, AVIF et ICO"),
         new("SkiaSharp", "4.148.0", En ? "Image conversion and rendering, PDF output" : "Conversion et rendu d’images, sortie PDF"),
         new("Svg.Skia", "5.2.3", En ? "SVG files" : "Fichiers SVG"),
-        new("PdfPig", "0.1.11", En ? "Reading and merging PDFs" : "Lecture et assemblage de PDF"),
+        new("PdfPig", "0.1.15", En ? "Reading and merging PDFs" : "Lecture et assemblage de PDF"),
         new("SharpCompress", "0.48.0", En ? "ZIP and RAR archives" : "Archives ZIP et RAR"),
     ];
 
     public static IReadOnlyList<ThirdParty> ThirdParties =>
     [
         new("Magick.NET / ImageMagick 14.17.1", "Apache-2.0", "https://github.com/dlemstra/Magick.NET"),
-        new("PdfPig 0.1.11", "Apache-2.0", "https://github.com/UglyToad/PdfPig"),
+        new("PdfPig 0.1.15", "Apache-2.0", "https://github.com/UglyToad/PdfPig"),
         new("SharpCompress 0.48.0", "MIT", "https://github.com/adamhathcock/sharpcompress"),
         new("Svg.Skia 5.2.3 (Svg.Model, Svg.Custom, Svg.SceneGraph, Svg.Animation, ShimSkiaSharp)", "MIT", "https://github.com/wieslawsoltes/Svg.Skia"),
         new("SkiaSharp 4.148.0 / HarfBuzzSharp 14.2.0", "MIT", "https://github.com/mono/SkiaSharp"),

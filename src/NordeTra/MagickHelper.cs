@@ -30,14 +30,28 @@ internal static class MagickHelper
         return im.ToByteArray(MagickFormat.Avif);
     }
 
-    // Magick.NET lit le HEIC (libde265) mais n’embarque pas toujours d’encodeur HEVC : sans lui, on le dit clairement.
+    // Magick.NET lit le HEIC (libde265) mais n’embarque pas toujours d’encodeur HEVC : sans lui, l’encodeur HEIF
+    // de Windows (WIC, extensions HEIF et HEVC) ; sans aucun des deux, on le dit clairement.
     public static byte[] PngToHeic(byte[] png)
     {
         if (MagickFormatInfo.Create(MagickFormat.Heic)?.SupportsWriting != true)
-            throw new NotSupportedException(Lx.T("cv_unsupported", "HEIC"));
+        {
+            try { return WicHeic(png); }
+            catch (Exception) { throw new NotSupportedException(Lx.T("cv_unsupported", "HEIC")); }
+        }
         using var im = new MagickImage(png);
         im.Quality = HeicQuality;
         return im.ToByteArray(MagickFormat.Heic);
+    }
+
+    static byte[] WicHeic(byte[] png)
+    {
+        using var ms = new MemoryStream(png);
+        var enc = System.Windows.Media.Imaging.BitmapEncoder.Create(new Guid("e1e62521-6787-405b-a339-500715b5763f")); // GUID_ContainerFormatHeif
+        enc.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(ms, System.Windows.Media.Imaging.BitmapCreateOptions.None, System.Windows.Media.Imaging.BitmapCacheOption.OnLoad));
+        using var o = new MemoryStream();
+        enc.Save(o);
+        return o.ToArray();
     }
 
     // Icône Windows : au plus 256 px de côté (réduite si besoin), carrée avec un fond transparent.

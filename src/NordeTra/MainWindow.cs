@@ -347,7 +347,7 @@ public sealed class MainWindow : Window
         options.Children.Add(Heading(Lx.T("opt_title"), 24));
         options.Children.Add(Heading(Lx.T("opt_theme")));
         options.Children.Add(Chips(settings.ThemeMode, v => { settings.ThemeMode = v; settings.Save(); Theme.Init(v); },
-            ("system", Lx.T(SystemDark() ? "theme_system_dark" : "theme_system_light")), ("light", Lx.T("theme_light")), ("dark", Lx.T("theme_dark"))));
+            ("system", Lx.T(!Theme.SystemLight() ? "theme_system_dark" : "theme_system_light")), ("light", Lx.T("theme_light")), ("dark", Lx.T("theme_dark"))));
         options.Children.Add(Heading(Lx.T("opt_lang")));
         options.Children.Add(Chips(settings.Language, v =>
         {
@@ -395,7 +395,7 @@ public sealed class MainWindow : Window
         var all = items.Select(i => i.Key).ToList();
         void Draw()
         {
-            var on = Checked(key, all);
+            var on = WheelConfig.Filter(key, all.ToArray(), k => k).ToList();
             var order = on.Concat(all.Where(k => !on.Contains(k))).ToList();
             var shown = order.Select(k => items.First(i => i.Key == k))
                 .Select(i => on.Contains(i.Key) ? i with { Label = "✓ " + i.Label } : i).ToList();
@@ -420,24 +420,6 @@ public sealed class MainWindow : Window
         }
         Draw();
         return box;
-    }
-
-    // Cochées dans l'ordre de l'utilisateur ; un item jamais vu compte comme coché.
-    private List<string> Checked(string key, List<string> all)
-    {
-        if (!settings.Wheel.TryGetValue(key, out var saved)) return all.ToList();
-        var known = settings.WheelKnown.GetValueOrDefault(key) ?? new List<string>();
-        return saved.Where(all.Contains).Concat(all.Where(k => !known.Contains(k) && !saved.Contains(k))).ToList();
-    }
-
-    private static bool SystemDark()
-    {
-        try
-        {
-            using var k = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Themes\Personalize");
-            return k?.GetValue("AppsUseLightTheme") is int v && v == 0;
-        }
-        catch { return false; }
     }
 
     private void Restart()

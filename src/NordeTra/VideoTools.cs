@@ -27,7 +27,7 @@ internal static class VideoTools
     // ---------------------------------------------------------------- lecture de l’entrée
 
     // Ce que « ffmpeg -i fichier » affiche de l’entrée (il finit en erreur faute de sortie : c’est attendu).
-    internal static string Banner(string ff, string src) => Output(ff, "-hide_banner", "-nostdin", "-i", src);
+    static string Banner(string ff, string src) => Output(ff, "-hide_banner", "-nostdin", "-i", src);
 
     static string Output(string ff, params string[] args)
     {
@@ -45,7 +45,7 @@ internal static class VideoTools
 
     public static double? Duration(string ff, string src) => Duration(Banner(ff, src));
 
-    internal static double? Duration(string banner)
+    static double? Duration(string banner)
     {
         var m = DurationRx.Match(banner);
         return m.Success && Seconds(m) > 0 ? Seconds(m) : null;
@@ -62,7 +62,7 @@ internal static class VideoTools
 
     // Taille de la première piste vidéo, telle qu’affichée : ffmpeg redresse une vidéo tournée
     // (téléphone) avant ses filtres, le recadrage se fait donc dans ce repère.
-    internal static (int Width, int Height)? Dimensions(string banner)
+    static (int Width, int Height)? Dimensions(string banner)
     {
         var m = VideoRx.Match(banner);
         if (!m.Success) return null;
@@ -72,9 +72,9 @@ internal static class VideoTools
         return r.Success && Math.Abs(int.Parse(r.Groups[1].Value)) % 180 == 90 ? (h, w) : (w, h);
     }
 
-    internal static bool HasAudio(string banner) => Regex.IsMatch(banner, @"Stream #\d+:\d+.*?: Audio: ");
+    static bool HasAudio(string banner) => Regex.IsMatch(banner, @"Stream #\d+:\d+.*?: Audio: ");
 
-    internal static double Fps(string banner)
+    static double Fps(string banner)
     {
         var m = FpsRx.Match(banner);
         return m.Success ? double.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture) : 30;

@@ -61,7 +61,7 @@ internal static class WheelConfig
 
     // Sans choix enregistré pour le point : tout, dans l’ordre du code. Sinon les cochés dans l’ordre de l’utilisateur,
     // puis les items jamais vus (absents de WheelKnown, ou hors du point comme les tailles directes d’un BMP).
-    static TItem[] Filter<TItem>(string point, TItem[] items, Func<TItem, string> key)
+    public static TItem[] Filter<TItem>(string point, TItem[] items, Func<TItem, string> key)
     {
         if (Settings is not { } s || !s.Wheel.TryGetValue(point, out var on)) return items;
         var known = s.WheelKnown.TryGetValue(point, out var k) ? k : new List<string>();

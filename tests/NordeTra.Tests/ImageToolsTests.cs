@@ -51,12 +51,12 @@ public class ImageToolsTests
     public void ResizeCustomCropAndPreview()
     {
         var s = TestEnv.Settings();
-        string big = Photo("big.jpg", 2000, 1500), done = Photo("done.jpg", 1280, 720);
+        string big = Photo("big.jpg", 2000, 1500), small = Photo("small.jpg", 800, 600);
 
         Assert.Equal((1280u, 960u), Dim(Run(big, "tool:resize-max-1280", s).Result.Outputs.Single()));
-        var (skipped, log) = Run(done, "tool:resize-max-1280", s); // déjà à cette taille
+        var (skipped, log) = Run(small, "tool:resize-max-1280", s); // plus petite : jamais agrandie
         Assert.Empty(skipped.Outputs);
-        Assert.Equal(Lx.T("act_skipped", "done.jpg"), log.Single().Text);
+        Assert.Equal(Lx.T("act_skipped", "small.jpg"), log.Single().Text);
 
         s.CustomResizeWidth = 400;
         s.CustomResizeHeight = 0;

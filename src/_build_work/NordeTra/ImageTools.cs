@@ -191,7 +191,7 @@ internal static class ImageTools
         if (tail.StartsWith("max-"))
         {
             int n = int.Parse(tail[4..]);
-            factor = (w, h) => n / Math.Max(w, h);
+            factor = (w, h) => Math.Min(1, n / Math.Max(w, h));
             suffix = (_, _) => $"_{n}px";
         }
         else if (tail.StartsWith("pct-"))
