@@ -50,14 +50,13 @@ public partial class LibreOfficeCopyDialog : Window
     private void Save_Click(object sender, RoutedEventArgs e)
     {
         string path = PathBox.Text.Trim().Trim('"');
-        string? found = path.Length > 0 ? LibreOfficeManager.FindAvailable(path) : null;
-        if (found == null)
+        if (!File.Exists(path))
         {
             ErrorText.Text = T("LibreOffice est introuvable à cet emplacement. Choisis son fichier soffice.exe.",
                                "LibreOffice was not found there. Pick its soffice.exe file.");
             return;
         }
-        settings.LibreOfficePath = found;
+        settings.LibreOfficePath = path;
         settings.Save();
         DialogResult = true;
     }

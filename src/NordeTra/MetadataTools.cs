@@ -79,13 +79,7 @@ internal static class MetadataTools
             Description = Pick(list, DescNames),
             Copyright = Pick(list, CopyNames),
         };
-        var notes = new List<string>();
-        if (list.Count == 0) notes.Add(T("Aucune métadonnée trouvée.", "No metadata found."));
-        if (kind == MetaKind.Pdf)
-            notes.Add(T("Un PDF ne peut pas enregistrer de copyright.", "A PDF can’t store a copyright."));
-        if (kind == MetaKind.Svg)
-            notes.Add(T("Un SVG ne garde ici que le titre et la description.", "An SVG only keeps the title and description here."));
-        return new(kind, list, fields, notes.Count == 0 ? null : string.Join(" ", notes));
+        return new(kind, list, fields, null);   // le dialogue montre EmptyText et les champs non modifiables
     }
 
     private static string Pick(List<MetaEntry> list, string[] names) =>

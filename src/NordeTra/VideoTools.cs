@@ -226,7 +226,8 @@ internal static class VideoTools
             if (duration is not > 0) throw new InvalidOperationException(Lx.T("vid_noduration"));
             long total = (long)(targetBytes * 8 * 0.95 / duration.Value);       // 5 % laissés au conteneur
             long a = total >= 1_000_000 ? 128_000 : 64_000;
-            video = H264(ff, Math.Max(total - a, 100_000));
+            long v = Math.Max(total - a, 100_000);
+            video = [.. H264(ff, v), "-maxrate", N(v), "-bufsize", N(v)];   // débit borné : la cible n’est pas dépassée
             audio = (a / 1000) + "k";
         }
         else

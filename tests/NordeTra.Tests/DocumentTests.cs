@@ -134,7 +134,7 @@ public class DocumentTests
 
         string root = AppContext.BaseDirectory;
         while (!Directory.Exists(Path.Combine(root, ".ci"))) root = Path.GetDirectoryName(Path.TrimEndingDirectorySeparator(root))!;
-        var (rar, _) = Run(s, "zip", Path.Combine(root, "..", "shared", "fixtures", "stored.rar"));
+        var (rar, _) = Run(s, "zip", Path.Combine(root, "tests", "NordeTra.Tests", "stored.rar"));
         Assert.Equal(new[] { "docs/readme.txt", "notes.txt" }, Entries(Assert.Single(rar.Outputs)).Select(e => e.Replace('\\', '/')));
     }
 

@@ -66,6 +66,11 @@ public class MediaTests
         string small = Out(s, "tool:vcompress-balanced", mp4);
         Assert.True(new FileInfo(small).Length < new FileInfo(mp4).Length);
 
+        // Une image bruitée que le débit moyen seul laisse dépasser la cible.
+        string noise = TestEnv.Ffmpeg(Path.Combine(TestEnv.Dir(), "noise.mp4"), "-f", "lavfi", "-i", "testsrc2=duration=3:size=640x360:rate=25",
+            "-vf", "noise=alls=30:allf=t", "-c:v", "libx264", "-crf", "18", "-pix_fmt", "yuv420p");
+        Assert.True(new FileInfo(Out(s, "tool:vcompress-target-1000000", noise)).Length <= 1_000_000);
+
         string crop = Out(s, "tool:vcrop-0-0-160-120", mp4);
         Assert.Equal(Path.Combine(s.OutputFolder, "clip_crop.mp4"), crop);
         Assert.Equal((160, 120), VideoTools.Dimensions(Ff, crop));
@@ -88,19 +93,27 @@ public class MediaTests
 
         string dir = Out(s, EditPlans.Put(new EditPlan { Clips = clips, Video = true }), a);
         Assert.Equal(2, Directory.GetFiles(dir).Length);
+
+        // Audio : filtre concat, le format WAV gardé.
+        string Wav(string n) => TestEnv.Ffmpeg(Path.Combine(TestEnv.Dir(), n), "-f", "lavfi", "-i", "sine=duration=3");
+        string wa = Wav("a.wav");
+        string audio = Out(s, EditPlans.Put(new EditPlan { Clips = [new(wa, 0, 1.5), new(Wav("b.wav"), 0.5, 2.5)], Merge = true }), wa);
+        Assert.Equal(Path.Combine(s.OutputFolder, "a_edit.wav"), audio);
+        Assert.InRange(Dur(audio), 3.4, 3.6);
     }
 
     [Fact]
     public void CancelledRun_LogsCancelled_LeavesNothing()
     {
         var s = TestEnv.Settings();
-        string a = Clip("a.mp4", 2);
+        string a = Clip("a.mp4", 20);
         using var cts = new CancellationTokenSource();
-        cts.Cancel();
         CancelContext.Token = cts.Token;
         try
         {
-            var (r, log) = Run(s, EditPlans.Put(new EditPlan { Clips = [new(a, 0, 1), new(a, 1, 2)], Video = true }), a);
+            // Annulé pendant l’encodage, au premier « time= » de FFmpeg.
+            var log = new List<LogEntry>();
+            var r = Actions.Execute([a], "webm", s, log.Add, new ProgressSink { Fraction = _ => cts.Cancel() });
             Assert.Empty(r.Outputs);
             Assert.Contains(log, l => l.Text == Lx.T("prog_cancelled"));
             Assert.Empty(Directory.GetFileSystemEntries(s.OutputFolder));

@@ -56,6 +56,7 @@ public class MetadataTests
         var info = MetadataTools.Read(src);
         Assert.Equal(("Rapport", "Ana"), (info.Fields.Title, info.Fields.Author));
         Assert.False(MetadataTools.EditableFor(info.Kind).Copyright);
+        Assert.Null(info.Note);   // le dialogue peindrait une note en erreur
 
         string edited = MetadataTools.Apply(src, Fields("Bilan", "Léo"), s);
         using (var doc = PdfDocument.Open(edited))
