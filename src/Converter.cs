@@ -237,13 +237,15 @@ public static class Converter
     }
 
     // BMP y TIFF no están en SkiaSharp: por WIC (el JPEG/PNG/BMP/TIFF del sistema, sin DLLs extra).
-    static byte[] WpfEncode(byte[] b, string f)
+    // HEIC también, cuando Magick no sabe escribirlo (extensiones HEIF y HEVC de Windows).
+    internal static byte[] WpfEncode(byte[] b, string f)
     {
         using var ms = new MemoryStream(b);
         var dec = System.Windows.Media.Imaging.BitmapDecoder.Create(ms,
             System.Windows.Media.Imaging.BitmapCreateOptions.PreservePixelFormat,
             System.Windows.Media.Imaging.BitmapCacheOption.OnLoad);
         System.Windows.Media.Imaging.BitmapEncoder enc = f == "bmp" ? new System.Windows.Media.Imaging.BmpBitmapEncoder()
+            : f == "heic" ? System.Windows.Media.Imaging.BitmapEncoder.Create(new Guid("e1e62521-6787-405b-a339-500715b5763f")) // GUID_ContainerFormatHeif
             : new System.Windows.Media.Imaging.TiffBitmapEncoder();
         enc.Frames.Add(dec.Frames[0]);
         using var o = new MemoryStream(); enc.Save(o); return o.ToArray();

@@ -5,8 +5,8 @@ namespace NordeTra;
 // Formats que SkiaSharp ne lit ou n’écrit pas (HEIC, AVIF, ICO) : passage par Magick.NET, en PNG entre les deux.
 internal static class MagickHelper
 {
-    // Qualités d’encodage : AVIF comme la qualité standard d’ImageTools, HEIC proche du JPG de Converter.
-    const uint AvifQuality = 70, HeicQuality = 90;
+    // Qualité HEIC proche du JPG de Converter (l’AVIF prend la qualité standard d’ImageTools).
+    const uint HeicQuality = 90;
 
     // Image décodée (première image du fichier ; pour un ICO, sa plus grande taille).
     public static MagickImage OpenImage(string path)
@@ -26,7 +26,7 @@ internal static class MagickHelper
     public static byte[] PngToAvif(byte[] png)
     {
         using var im = new MagickImage(png);
-        im.Quality = AvifQuality;
+        ImageTools.ApplyQuality(im, "avif");
         return im.ToByteArray(MagickFormat.Avif);
     }
 
@@ -36,22 +36,12 @@ internal static class MagickHelper
     {
         if (MagickFormatInfo.Create(MagickFormat.Heic)?.SupportsWriting != true)
         {
-            try { return WicHeic(png); }
+            try { return Converter.WpfEncode(png, "heic"); }
             catch (Exception) { throw new NotSupportedException(Lx.T("cv_unsupported", "HEIC")); }
         }
         using var im = new MagickImage(png);
         im.Quality = HeicQuality;
         return im.ToByteArray(MagickFormat.Heic);
-    }
-
-    static byte[] WicHeic(byte[] png)
-    {
-        using var ms = new MemoryStream(png);
-        var enc = System.Windows.Media.Imaging.BitmapEncoder.Create(new Guid("e1e62521-6787-405b-a339-500715b5763f")); // GUID_ContainerFormatHeif
-        enc.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(ms, System.Windows.Media.Imaging.BitmapCreateOptions.None, System.Windows.Media.Imaging.BitmapCacheOption.OnLoad));
-        using var o = new MemoryStream();
-        enc.Save(o);
-        return o.ToArray();
     }
 
     // Icône Windows : au plus 256 px de côté (réduite si besoin), carrée avec un fond transparent.

@@ -222,9 +222,7 @@ public sealed class MainWindow : Window
             Path = e.Path ?? "",
             Tooltip = e.Path ?? e.Text,
             Detail = !result ? "" : e.Before > 0 ? $"{Fmt.Size(e.Before)} → {Fmt.Size(e.After)} ({Fmt.Delta(e.Before, e.After)})" : Fmt.Size(e.After),
-            Engine = e.Engine ?? "",
             ActionLabel = e.Kind == "error" && e.NeedsFfmpeg ? Lx.T("hist_ffmpeg_dl") : "",
-            IsFolder = result && Directory.Exists(e.Path)
         };
         history.Children.Insert(0, HistoryRow(item));
         if (result)

@@ -1,4 +1,3 @@
-using System.Diagnostics;
 using System.Globalization;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -337,14 +336,7 @@ internal static class MetadataTools
     // appartient au conteneur, à un flux ou à un chapitre ; une ligne « : suite » prolonge la valeur.
     private static void ReadMedia(string path, List<MetaEntry> list)
     {
-        var psi = new ProcessStartInfo(FfmpegManager.Ensure())
-        {
-            UseShellExecute = false, CreateNoWindow = true, RedirectStandardError = true, StandardErrorEncoding = Encoding.UTF8,
-        };
-        foreach (var a in new[] { "-hide_banner", "-i", path }) psi.ArgumentList.Add(a);
-        using var p = Process.Start(psi) ?? throw new InvalidOperationException(Lx.T("cv_ffmpeg"));
-        string[] lines = p.StandardError.ReadToEnd().Split('\n');
-        p.WaitForExit();
+        string[] lines = VideoTools.Banner(FfmpegManager.Ensure(), path).Split('\n');
 
         string? group = null;
         int depth = -1;

@@ -45,7 +45,7 @@ internal static class PdfCompress
 
     // Open the document for the WinRT renderer. Any failure surfaces as an
     // explicit message instead of a blind failure.
-    static Windows.Data.Pdf.PdfDocument Open(string src)
+    internal static Windows.Data.Pdf.PdfDocument Open(string src)
     {
         try
         {

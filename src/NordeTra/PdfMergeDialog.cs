@@ -101,18 +101,12 @@ public partial class PdfMergeDialog : Window
         catch (Exception ex) { return (0, PdfInspector.Explain(file, ex)); }
     }
 
-    private static Windows.Data.Pdf.PdfDocument Open(string file)
-    {
-        var sf = Windows.Storage.StorageFile.GetFileFromPathAsync(Path.GetFullPath(file)).AsTask().GetAwaiter().GetResult();
-        return Windows.Data.Pdf.PdfDocument.LoadFromFileAsync(sf).AsTask().GetAwaiter().GetResult();
-    }
-
     private void Thumbnails(List<PageItem> items)
     {
         foreach (var group in items.GroupBy(p => p.File))
         {
             Windows.Data.Pdf.PdfDocument doc;
-            try { doc = Open(group.Key); } catch { continue; }
+            try { doc = PdfCompress.Open(group.Key); } catch { continue; }
             foreach (var item in group)
             {
                 if (closed) return;
@@ -202,7 +196,7 @@ public partial class PdfMergeDialog : Window
         if (pages.Count == 0) { MessageDialog.Info(this, Lx.T("pdf_nopage_t"), Lx.T("pdf_nopage_m")); return; }
         string name = PdfTools.SanitizeName(NameBox.Text);
         if (name.Length == 0) { MessageDialog.Info(this, Lx.T("pdf_noname_t"), Lx.T("pdf_noname_m")); return; }
-        Result = pages.OrderBy(p => p.Slot).ToList();
+        Result = pages.ToList();
         OutputName = name;
         DialogResult = true;
     }

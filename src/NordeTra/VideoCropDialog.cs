@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.Windows;
-using System.Windows.Controls.Primitives;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 
@@ -33,20 +32,7 @@ public partial class VideoCropDialog : Window
         PreviewButton.Content = Lx.T("vcrop_preview");
         SaveButton.Content = Lx.T("crop_apply");
         Hint.Text = Lx.T("vcrop_hint");
-        bool en = Lx.Lang == "en";
-        foreach (var (label, value) in new (string, double?)[]
-        {
-            (en ? "Free" : "Libre", null), ("1:1", 1), ("16:9", 16.0 / 9), ("9:16", 9.0 / 16), ("4:3", 4.0 / 3), ("3:4", 3.0 / 4)
-        })
-        {
-            var chip = new ToggleButton { Content = label, Style = (Style)FindResource("RatioChip"), Margin = new Thickness(0, 0, 6, 6), IsChecked = value is null };
-            chip.Click += (_, _) =>
-            {
-                foreach (ToggleButton other in Ratios.Children) other.IsChecked = ReferenceEquals(other, chip);
-                Cropper.SetRatio(value);
-            };
-            Ratios.Children.Add(chip);
-        }
+        Cropper.AddRatioChips(Ratios);
         Cropper.SelectionChanged += (_, _) => UpdateInfo();
         Player.SizeChanged += (_, _) => ClipView();
         Still.SizeChanged += (_, _) => ClipView();
@@ -155,27 +141,17 @@ public partial class VideoCropDialog : Window
         }
     }
 
-    (int x, int y, int width, int height) Values()
-    {
-        var s = Cropper.Selection;
-        int x = Math.Clamp((int)Math.Round(s.X), 0, Math.Max(0, iw - 1));
-        int y = Math.Clamp((int)Math.Round(s.Y), 0, Math.Max(0, ih - 1));
-        int width = Math.Clamp((int)Math.Round(s.Width), 1, Math.Max(1, iw - x));
-        int height = Math.Clamp((int)Math.Round(s.Height), 1, Math.Max(1, ih - y));
-        return (x, y, width, height);
-    }
-
     void UpdateInfo()
     {
         if (iw <= 0) return;
-        var (x, y, width, height) = Values();
+        var (x, y, width, height) = Cropper.Values();
         SelectionText.Text = $"{width} × {height} px · x {x}, y {y}";
     }
 
     void Apply(object sender, RoutedEventArgs e)
     {
         if (iw <= 0) return;
-        var (x, y, width, height) = Values();
+        var (x, y, width, height) = Cropper.Values();
         if (width < 2 || height < 2) { ErrorText.Text = Lx.T("crop_err"); return; }
         Key = $"tool:vcrop-{x}-{y}-{width}-{height}";
         DialogResult = true;

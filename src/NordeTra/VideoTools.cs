@@ -27,11 +27,12 @@ internal static class VideoTools
     // ---------------------------------------------------------------- lecture de l’entrée
 
     // Ce que « ffmpeg -i fichier » affiche de l’entrée (il finit en erreur faute de sortie : c’est attendu).
-    static string Banner(string ff, string src) => Output(ff, "-hide_banner", "-nostdin", "-i", src);
+    internal static string Banner(string ff, string src) => Output(ff, "-hide_banner", "-nostdin", "-i", src);
 
     static string Output(string ff, params string[] args)
     {
-        var psi = new ProcessStartInfo(ff) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true };
+        var psi = new ProcessStartInfo(ff) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true,
+            StandardOutputEncoding = System.Text.Encoding.UTF8, StandardErrorEncoding = System.Text.Encoding.UTF8 };   // étiquettes accentuées
         foreach (var a in args) psi.ArgumentList.Add(a);
         using var p = Process.Start(psi) ?? throw new InvalidOperationException(Lx.T("cv_ffmpeg"));
         var err = p.StandardError.ReadToEndAsync();

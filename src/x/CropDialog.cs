@@ -65,6 +65,37 @@ public sealed class CropCanvas : FrameworkElement
         Changed();
     }
 
+    /// <summary>Ratio chips (free, 1:1, 16:9…) into <paramref name="ratios"/>; one checked at a time.</summary>
+    public void AddRatioChips(Panel ratios)
+    {
+        bool en = Lx.Lang == "en";
+        foreach (var (label, value) in new (string, double?)[]
+        {
+            (en ? "Free" : "Libre", null), ("1:1", 1), ("16:9", 16.0 / 9), ("9:16", 9.0 / 16), ("4:3", 4.0 / 3), ("3:4", 3.0 / 4)
+        })
+        {
+            var chip = new ToggleButton { Content = label, Style = (Style)FindResource("RatioChip"), Margin = new Thickness(0, 0, 6, 6), IsChecked = value is null };
+            chip.Click += (_, _) =>
+            {
+                foreach (ToggleButton other in ratios.Children) other.IsChecked = ReferenceEquals(other, chip);
+                SetRatio(value);
+            };
+            ratios.Children.Add(chip);
+        }
+    }
+
+    /// <summary>Selection in whole pixels of the picture.</summary>
+    public (int x, int y, int width, int height) Values()
+    {
+        var s = selection;
+        int iw = (int)this.iw, ih = (int)this.ih;
+        int x = Math.Clamp((int)Math.Round(s.X), 0, Math.Max(0, iw - 1));
+        int y = Math.Clamp((int)Math.Round(s.Y), 0, Math.Max(0, ih - 1));
+        int width = Math.Clamp((int)Math.Round(s.Width), 1, Math.Max(1, iw - x));
+        int height = Math.Clamp((int)Math.Round(s.Height), 1, Math.Max(1, ih - y));
+        return (x, y, width, height);
+    }
+
     double Scale => iw <= 0 || ih <= 0 ? 1 : Math.Max(1e-5, Math.Min(ActualWidth / iw, ActualHeight / ih));
     Point Offset => new((ActualWidth - iw * Scale) / 2, (ActualHeight - ih * Scale) / 2);
     Point Screen(Point p) => new(Offset.X + p.X * Scale, Offset.Y + p.Y * Scale);
@@ -246,19 +277,7 @@ public partial class CropDialog : Window
         SelectionLabel.Text = en ? "Selection" : "Sélection";
         Hint.Text = en ? "Drag the handles or draw a new selection. Corner magnifier: ×4."
             : "Déplace les poignées ou trace une sélection. Loupe sur les coins : ×4.";
-        foreach (var (label, value) in new (string, double?)[]
-        {
-            (en ? "Free" : "Libre", null), ("1:1", 1), ("16:9", 16.0 / 9), ("9:16", 9.0 / 16), ("4:3", 4.0 / 3), ("3:4", 3.0 / 4)
-        })
-        {
-            var chip = new ToggleButton { Content = label, Style = (Style)FindResource("RatioChip"), Margin = new Thickness(0, 0, 6, 6), IsChecked = value is null };
-            chip.Click += (_, _) =>
-            {
-                foreach (ToggleButton other in Ratios.Children) other.IsChecked = ReferenceEquals(other, chip);
-                Cropper.SetRatio(value);
-            };
-            Ratios.Children.Add(chip);
-        }
+        Cropper.AddRatioChips(Ratios);
         delay = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(250) };
         delay.Tick += async (_, _) => { delay.Stop(); await Estimate(); };
         Cropper.SelectionChanged += (_, _) => { version++; UpdateInfo(); delay.Stop(); delay.Start(); };
@@ -301,20 +320,10 @@ public partial class CropDialog : Window
         }
     }
 
-    (int x, int y, int width, int height) Values()
-    {
-        var s = Cropper.Selection;
-        int x = Math.Clamp((int)Math.Round(s.X), 0, Math.Max(0, iw - 1));
-        int y = Math.Clamp((int)Math.Round(s.Y), 0, Math.Max(0, ih - 1));
-        int width = Math.Clamp((int)Math.Round(s.Width), 1, Math.Max(1, iw - x));
-        int height = Math.Clamp((int)Math.Round(s.Height), 1, Math.Max(1, ih - y));
-        return (x, y, width, height);
-    }
-
     void UpdateInfo()
     {
         if (iw <= 0) return;
-        var (x, y, width, height) = Values();
+        var (x, y, width, height) = Cropper.Values();
         SelectionText.Text = $"{width} × {height} px · x {x}, y {y}";
         Weight.Text = Fmt.Size(bytes) + " → …";
     }
@@ -325,7 +334,7 @@ public partial class CropDialog : Window
         if (running) { delay.Start(); return; }
         running = true;
         int token = version;
-        var (x, y, width, height) = Values();
+        var (x, y, width, height) = Cropper.Values();
         try
         {
             long output = await Task.Run(() =>
@@ -346,7 +355,7 @@ public partial class CropDialog : Window
     void Apply(object sender, RoutedEventArgs e)
     {
         if (iw <= 0) return;
-        var (x, y, width, height) = Values();
+        var (x, y, width, height) = Cropper.Values();
         if (width < 2 || height < 2) { ErrorText.Text = Lx.T("crop_err"); return; }
         Key = $"tool:crop-{x}-{y}-{width}-{height}";
         DialogResult = true;

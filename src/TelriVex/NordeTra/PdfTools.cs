@@ -146,7 +146,7 @@ namespace NordeTra
             return OfficeXml.WriteDocx(paras, dir, name, false);
         }
 
-        static void Add(ZipArchive z, string n, string c)
+        internal static void Add(ZipArchive z, string n, string c)
         {
             using var w = new StreamWriter(z.CreateEntry(n).Open(), new System.Text.UTF8Encoding(false));
             w.Write(c);
