@@ -36,7 +36,7 @@ public static class Converter
     public static readonly string[] DefaultFormats = { "png", "jpg", "webp", "tiff", "bmp", "ico", "pdf" };
 
     static readonly HashSet<string> Img = new() { "jpg", "png", "webp", "heic", "tiff", "avif", "bmp", "ico" };
-    static readonly string[] ImgOut = { "jpg", "png", "webp", "heic", "tiff", "avif", "ico", "pdf" };
+    static readonly string[] ImgOut = { "jpg", "png", "webp", "heic", "tiff", "avif", "bmp", "ico", "pdf" };
     static readonly HashSet<string> Txt = new() { "txt" };
     static readonly HashSet<string> Aud = new() { "mp3", "m4a", "wav", "flac", "ogg", "opus", "aiff", "wma", "aac", "amr", "mka", "ac3", "weba", "oga", "mp2" };
     static readonly string[] AudOut = { "mp3", "m4a", "wav", "flac", "ogg", "opus", "aiff", "wma" };

@@ -22,7 +22,7 @@ internal static class WheelConfig
             new("convert:" + kind, $"{conv} · {label}", Converter.TargetFormats(sample).Select(x => new WheelItem(x, x.ToUpperInvariant())).ToArray());
         return new[]
         {
-            Convert("image", "x.bmp", T("Images", "Images")),
+            Convert("image", "x.svg", T("Images", "Images")),
             Convert("audio", "x.aac", T("Audio", "Audio")),
             Convert("video", "x.m4v", T("Vidéos", "Videos")),
             Convert("pdf", "x.pdf", "PDF"),

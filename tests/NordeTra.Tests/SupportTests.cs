@@ -41,7 +41,7 @@ public class SupportTests
         string mp4b = Path.Combine(d, "b.mp4");
         File.Copy(mp4, mp4b);
 
-        Assert.Equal(new[] { "jpg", "webp", "heic", "tiff", "avif", "ico", "pdf" }, Keys(Actions.ConvertItems(png)));
+        Assert.Equal(new[] { "jpg", "webp", "heic", "tiff", "avif", "bmp", "ico", "pdf" }, Keys(Actions.ConvertItems(png)));
         Assert.Equal("JPG", Actions.ConvertItems(png)[0].Label);
         Assert.Equal(new[] { "m4a", "wav", "flac", "ogg", "opus", "aiff", "wma" }, Keys(Actions.ConvertItems(mp3)));
         Assert.Equal(new[] { "mov", "mkv", "webm", "avi", "wmv", "gif", "mp3" }, Keys(Actions.ConvertItems(mp4)));
