@@ -2,9 +2,9 @@ using System.Collections.Concurrent;
 
 namespace NordeTra;
 
-// SPÉC R59 (filtre + exécution des items de la roue).
+// Filtre et exécution des items de la roue.
 internal static class Actions {
-    // Convertir(<racine ext>) : formats cibles selon le type (R5).
+    // Convertir(<racine ext>) : formats cibles selon le type.
     public static WheelItem[] ConvertItems(string? path) {
         string[] t = path is null ? Converter.DefaultFormats : Converter.TargetFormats(path);
         if (t.Length == 0) t = Converter.DefaultFormats;
@@ -20,14 +20,14 @@ internal static class Actions {
         List<string> valid = paths.Where(File.Exists).ToList();
         if (valid.Count == 0) return Array.Empty<WheelItem>();
 
-        // Multi-fichiers (>=2) tous PDF → Fusionner PDF + Compresser (R39).
+        // Multi-fichiers (>=2) tous PDF → Fusionner PDF + Compresser.
         // 1 seul PDF → Compresser uniquement.
         if (valid.All(x => Converter.NormExt(x) == "pdf")) {
             return valid.Count < 2
                 ? new[] { new WheelItem("tool:compress-window", Lx.T("wheel_compress")) }
                 : new[] { new WheelItem("tool:pdf-merge", Lx.T("wheel_merge")), new WheelItem("tool:compress-window", Lx.T("wheel_compress")) };
         }
-        // Audio (mono ou multi, R40) → Compresser + Découper (pas de redimensionnement).
+        // Audio (mono ou multi) → Compresser + Découper (pas de redimensionnement).
         // Priorité à l'audio pour le type mixte audio+vidéo.
         if (valid.All(AudioTools.IsAudio))
             return new[] { new WheelItem("tool:compress-window", Lx.T("wheel_compress")), new WheelItem("tool:edit-window", Lx.T("wheel_split")) };
@@ -38,7 +38,7 @@ internal static class Actions {
                 : new[] { new WheelItem("tool:vcompress-window", Lx.T("wheel_compress")), new WheelItem("tool:vcrop-window", Lx.T("wheel_crop")), new WheelItem("tool:edit-window", Lx.T("wheel_split")) };
         }
         if (!valid.All(ImageTools.CanResize)) return Array.Empty<WheelItem>();
-        if (valid.All(ImageTools.CanCompress)) // compressible : compresser + menu, plus crop en plus si 1 seule (R26)
+        if (valid.All(ImageTools.CanCompress)) // compressible : compresser + menu, plus crop en plus si 1 seule
             return valid.Count == 1
                 ? new[] { new WheelItem("tool:compress-window", Lx.T("wheel_compress")), new WheelItem("tool:crop-window", Lx.T("wheel_crop")), new WheelItem("menu:resize", Lx.T("wheel_resize")) }
                 : new[] { new WheelItem("tool:compress-window", Lx.T("wheel_compress")), new WheelItem("menu:resize", Lx.T("wheel_resize")) };
@@ -122,50 +122,50 @@ internal static class Actions {
         : key.StartsWith("tool:resize") ? Lx.T("prog_resize")
         : Lx.T("prog_convert", key.ToUpperInvariant());
 
-    public static ExecResult Execute(IReadOnlyList<string> fs, string key, AppSettings s, Action<LogEntry> log, ProgressSink? sink = null) {
-        // Mode édition (R70) : exécute le plan de coupe enregistré par la fenêtre vidéo/audio.
+    public static ExecResult Execute(IReadOnlyList<string> files, string key, AppSettings s, Action<LogEntry> log, ProgressSink? sink = null) {
+        // Mode édition : exécute le plan de coupe enregistré par la fenêtre vidéo/audio.
         if (key.StartsWith("tool:edit-"))
             return RunEdit(key, s, log, sink);
         long before = 0, after = 0; int ok = 0, failed = 0, skipped = 0; bool cancelled = false;
         var outputs = new List<string>();
-        // R67 image : images multiples + Convertir en PDF -> un seul PDF fusionné (ordre alphanumérique).
-        if (key == "pdf" && fs.Count > 1 && fs.All(Converter.IsImage)) {
-            sink?.Begin?.Invoke(Lx.T("prog_images_pdf"), Path.GetFileName(fs[0]));
+        // Images multiples + Convertir en PDF -> un seul PDF fusionné (ordre alphanumérique).
+        if (key == "pdf" && files.Count > 1 && files.All(Converter.IsImage)) {
+            sink?.Begin?.Invoke(Lx.T("prog_images_pdf"), Path.GetFileName(files[0]));
             try {
-                var sorted = fs.OrderBy(p => Path.GetFileName(p), Comparer<string>.Create(NativeMethods.StrCmpLogicalW)).ToList();
+                var sorted = files.OrderBy(p => Path.GetFileName(p), Comparer<string>.Create(NativeMethods.StrCmpLogicalW)).ToList();
                 string outDir = Converter.OutputDirFor(sorted[0], false, s);
                 string pdf = Converter.ImagesToPdf(sorted, outDir, $"{Path.GetFileNameWithoutExtension(sorted[0])}_+{sorted.Count - 1}",
                     (i, n) => { CancelContext.Token.ThrowIfCancellationRequested(); sink?.File?.Invoke(Path.GetFileName(sorted[i - 1]), i, n); });
-                long bb = sorted.Sum(x => SizeOf(x)), aa = SizeOf(pdf);
-                log(LogEntry.Result(pdf, Lx.T("hist_images_pdf"), bb, aa));
-                outputs.Add(pdf); ok = 1; before = bb; after = aa;
+                long sizeIn = sorted.Sum(x => SizeOf(x)), sizeOut = SizeOf(pdf);
+                log(LogEntry.Result(pdf, Lx.T("hist_images_pdf"), sizeIn, sizeOut));
+                outputs.Add(pdf); ok = 1; before = sizeIn; after = sizeOut;
             } catch (OperationCanceledException) { log(LogEntry.Info(Lx.T("prog_cancelled"))); return Finish(0, 0, 0, 0, 0, outputs); }
-            catch (Exception ex2) { failed = 1; log(LogEntry.Error(ex2.Message)); }
+            catch (Exception ex) { failed = 1; log(LogEntry.Error(ex.Message)); }
             return Finish(ok, failed, skipped, before, after, outputs);
         }
-        sink?.Begin?.Invoke(TitleFor(key), fs.Count>0? Path.GetFileName(fs[0]) : "");
-        for (int fi = 0; fi < fs.Count; fi++) {
+        sink?.Begin?.Invoke(TitleFor(key), files.Count>0? Path.GetFileName(files[0]) : "");
+        for (int fi = 0; fi < files.Count; fi++) {
             if (CancelContext.Token.IsCancellationRequested) { cancelled = true; break; }
-            string f = fs[fi];
-            sink?.File?.Invoke(Path.GetFileName(f), fi + 1, fs.Count);
+            string f = files[fi];
+            sink?.File?.Invoke(Path.GetFileName(f), fi + 1, files.Count);
             try {
                 if (key.StartsWith("tool:vsplit-")) {
                     // tool:vsplit-<precise|fast>-<bornes a_b…>[-x<extraits sautés i_j…>]
                     var parts = key["tool:vsplit-".Length..].Split("-", 2);
                     var tail = parts[1].Split("-");
                     IReadOnlyList<double> bounds = tail[0].Split("_", StringSplitOptions.RemoveEmptyEntries).Select(v => double.Parse(v, System.Globalization.CultureInfo.InvariantCulture)).ToList();
-                    HashSet<int> skip = tail.Length > 1 ? tail[1].TrimStart('x').Split("_", StringSplitOptions.RemoveEmptyEntries).Select(int.Parse).ToHashSet() : new HashSet<int>(); // "x" = extrait sauté (R70)
+                    HashSet<int> skip = tail.Length > 1 ? tail[1].TrimStart('x').Split("_", StringSplitOptions.RemoveEmptyEntries).Select(int.Parse).ToHashSet() : new HashSet<int>(); // "x" = extrait sauté
                     string outp = VideoTools.Split(f, bounds, parts[0] == "precise", Converter.OutputDirFor(f, false, s), p => sink?.Fraction?.Invoke(p), skip);
-                    long ba = SizeOf(f), aa = SizeOf(outp);
-                    log(LogEntry.Result(outp, Lx.T("hist_split"), ba, aa)); outputs.Add(outp); ok++; before += ba; after += aa;
+                    long sizeIn = SizeOf(f), sizeOut = SizeOf(outp);
+                    log(LogEntry.Result(outp, Lx.T("hist_split"), sizeIn, sizeOut)); outputs.Add(outp); ok++; before += sizeIn; after += sizeOut;
                     continue;
                 }
                 if (key.StartsWith("tool:vcrop-")) { // tool:vcrop-<4 entiers séparés par '-'>
                     var c = key["tool:vcrop-".Length..].Split('-');
                     string outp = VideoTools.Crop(f, int.Parse(c[0]), int.Parse(c[1]), int.Parse(c[2]), int.Parse(c[3]),
                         Converter.OutputDirFor(f, false, s), p => sink?.Fraction?.Invoke(p));
-                    long ba = SizeOf(f), aa = SizeOf(outp);
-                    log(LogEntry.Result(outp, Lx.T("hist_vcrop"), ba, aa)); outputs.Add(outp); ok++; before += ba; after += aa;
+                    long sizeIn = SizeOf(f), sizeOut = SizeOf(outp);
+                    log(LogEntry.Result(outp, Lx.T("hist_vcrop"), sizeIn, sizeOut)); outputs.Add(outp); ok++; before += sizeIn; after += sizeOut;
                     continue;
                 }
                 if (key.StartsWith("tool:crop-")) {
@@ -200,14 +200,14 @@ internal static class Actions {
                     string level = key.EndsWith("strong") ? "strong" : key.EndsWith("balanced") ? "balanced" : "target";
                     long targetBytes = level == "target" ? long.Parse(key["tool:vcompress-target-".Length..]) : 0;
                     string outp = VideoTools.Compress(f, level, targetBytes, outDir, p => sink?.Fraction?.Invoke(p));
-                    long ba = SizeOf(f), aa = SizeOf(outp);
-                    log(LogEntry.Result(outp, Lx.T("hist_vcompress"), ba, aa)); outputs.Add(outp); ok++; before += ba; after += aa;
+                    long sizeIn = SizeOf(f), sizeOut = SizeOf(outp);
+                    log(LogEntry.Result(outp, Lx.T("hist_vcompress"), sizeIn, sizeOut)); outputs.Add(outp); ok++; before += sizeIn; after += sizeOut;
                     continue;
                 }
                 if (key.StartsWith("tool:")) {
                     var o = ImageTools.Run(f, key, s);
                     if (o.Skipped) {
-                        skipped++; log(LogEntry.Info(Lx.T("act_skipped", Path.GetFileName(f)))); // R19/R26
+                        skipped++; log(LogEntry.Info(Lx.T("act_skipped", Path.GetFileName(f))));
                         continue;
                     }
                     log(LogEntry.Result(o.Path, Lx.T(HistKey(key)), o.Before, o.After));
@@ -215,9 +215,9 @@ internal static class Actions {
                     outputs.Add(o.Path); ok++; before += o.Before; after += o.After;
                 } else {
                     string outp = Converter.Convert(f, key, s, p => sink?.Fraction?.Invoke(p));
-                    long ba = SizeOf(f), aa = SizeOf(outp);
-                    log(LogEntry.Result(outp, ConvTitle(f, key), ba, aa));
-                    outputs.Add(outp); ok++; before += ba; after += aa;
+                    long sizeIn = SizeOf(f), sizeOut = SizeOf(outp);
+                    log(LogEntry.Result(outp, ConvTitle(f, key), sizeIn, sizeOut));
+                    outputs.Add(outp); ok++; before += sizeIn; after += sizeOut;
                 }
             } catch (OperationCanceledException) { cancelled = true; break; }
             catch (Exception ex) { failed++; log(LogEntry.Error($"{Path.GetFileName(f)} : {ex.Message}")); }
@@ -226,7 +226,7 @@ internal static class Actions {
         return Finish(ok, failed, skipped, before, after, outputs);
     }
 
-    // Notif de fin + état de retour unifiés (convert/outils/fusion PDF). skipped = déjà optimaux (R19/R26).
+    // Notif de fin + état de retour unifiés (convert/outils/fusion PDF). skipped = déjà optimaux.
     static ExecResult Finish(int ok, int bad, int skipped, long before, long after, List<string> outputs) {
         PreviewResult preview;
         if (ok == 0) preview = skipped > 0 ? PreviewResult.Msg(Lx.T("wheel_already")) : PreviewResult.Msg(Lx.T("wheel_error"));
@@ -249,7 +249,7 @@ internal static class Actions {
         return new ExecResult(preview, outputs, ok, bad);
     }
 
-    // Mode édition (R70) : exécute le plan de coupe enregistré pour la clé.
+    // Mode édition : exécute le plan de coupe enregistré pour la clé.
     static ExecResult RunEdit(string key, AppSettings s, Action<LogEntry> log, ProgressSink? sink) {
         var plan = EditPlans.Take(key);
         var outputs = new List<string>();

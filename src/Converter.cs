@@ -70,9 +70,9 @@ public static class Converter
             // Texto plano: DOCX y PDF directos; las imágenes salen de un PDF temporal.
             if (fmt == "docx") return TextTools.ToDocx(src, dir, name);
             if (fmt == "pdf") return TextTools.ToPdf(src, dir, name);
-            var tpdf = TextTools.ToPdf(src, Path.GetTempPath(), "cc_" + Guid.NewGuid().ToString("N"));
-            try { return PdfTools.ToImages(tpdf, fmt, dir, name); }
-            finally { try { File.Delete(tpdf); } catch { } }
+            var tempPdf = TextTools.ToPdf(src, Path.GetTempPath(), "cc_" + Guid.NewGuid().ToString("N"));
+            try { return PdfTools.ToImages(tempPdf, fmt, dir, name); }
+            finally { try { File.Delete(tempPdf); } catch { } }
         }
         if (ext == "svg" || Img.Contains(ext)) return ConvertImage(src, ext, fmt, dir, name);
         return ConvertMedia(src, ext, fmt, dir, name, progress);
@@ -84,9 +84,9 @@ public static class Converter
     {
         if (s.UseOriginalFolder)
         {
-            var src2 = isDir ? Path.GetDirectoryName(Path.TrimEndingDirectorySeparator(src))
+            var parentDir = isDir ? Path.GetDirectoryName(Path.TrimEndingDirectorySeparator(src))
                              : Path.GetDirectoryName(src);
-            if (!string.IsNullOrEmpty(src2) && Writable(src2!)) return src2!;
+            if (!string.IsNullOrEmpty(parentDir) && Writable(parentDir)) return parentDir;
         }
         var dir = string.IsNullOrWhiteSpace(s.OutputFolder) ? AppSettings.DefaultOutputFolder : s.OutputFolder;
         Directory.CreateDirectory(dir);
@@ -191,7 +191,7 @@ public static class Converter
     }
 
     // PDF de una página con un bitmap ya cargado: no carga ningún fichero.
-    static byte[] BmpPdf(SKBitmap b)
+    static byte[] BitmapPdf(SKBitmap b)
     {
         using var mem = new MemoryStream();
         using (var doc = SKDocument.CreatePdf(mem))
@@ -217,7 +217,7 @@ public static class Converter
         "avif" => MagickHelper.PngToAvif(Encode(b, SKEncodedImageFormat.Png, 100)),
         "heic" => MagickHelper.PngToHeic(Encode(b, SKEncodedImageFormat.Png, 100)),
         "ico" => MagickHelper.PngToIco(Encode(b, SKEncodedImageFormat.Png, 100)),
-        "pdf" => BmpPdf(b),
+        "pdf" => BitmapPdf(b),
         _ => throw new NotSupportedException(Lx.T("cv_out")),
     };
 
@@ -265,8 +265,8 @@ public static class Converter
             try
             {
                 double? d = VideoTools.Duration(ff, src);
-                long src0 = VideoTools.Bitrate(ff, src) ?? 6_000_000;
-                long vb = Math.Clamp(src0, 1_500_000, 40_000_000);
+                long srcBitrate = VideoTools.Bitrate(ff, src) ?? 6_000_000;
+                long vb = Math.Clamp(srcBitrate, 1_500_000, 40_000_000);
                 VideoTools.EncodeH264(ff, src, dest, d, vb, "192k", progress);
             }
             catch

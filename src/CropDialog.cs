@@ -387,8 +387,8 @@ static class CropTools
         im.AutoOrient();
         byte[] data = EncodeCrop(im, int.Parse(values[0]), int.Parse(values[1]),
             int.Parse(values[2]), int.Parse(values[3]), ext);
-        string dest = Converter.OutputDirFor(src, false, settings);
-        string output = Converter.UniquePath(dest, Path.GetFileNameWithoutExtension(src) + "_crop", ext);
+        string outDir = Converter.OutputDirFor(src, false, settings);
+        string output = Converter.UniquePath(outDir, Path.GetFileNameWithoutExtension(src) + "_crop", ext);
         File.WriteAllBytes(output, data);
         return new ToolOutcome(output, input, data.Length, false, null);
     }

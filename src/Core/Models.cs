@@ -32,14 +32,14 @@ namespace NordeTra
     internal sealed class ResizeEstimator : IDisposable
     {
         private readonly ImageSession session;
-        private readonly string oe;
-        public ResizeEstimator(string path) { session = new(path); oe = ImageTools.OutExt(path); }
+        private readonly string outExt;
+        public ResizeEstimator(string path) { session = new(path); outExt = ImageTools.OutExt(path); }
         public Task<long> EstimateAsync(int w, int h) => Task.Run<long>(() =>
         {
             using var img = session.Clone();
             img.Resize(new MagickGeometry((uint)w, (uint)h) { IgnoreAspectRatio = true });
-            ImageTools.ApplyQuality(img, oe);
-            return ImageTools.BytesOf(img, oe).Length;
+            ImageTools.ApplyQuality(img, outExt);
+            return ImageTools.BytesOf(img, outExt).Length;
         });
 
         public void Dispose() => session.Dispose();

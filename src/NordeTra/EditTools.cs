@@ -1,7 +1,7 @@
 namespace NordeTra;
 
 /// <summary>
-/// Export du plan de montage (R70) :
+/// Export du plan de montage :
 ///   - assembler : un seul fichier des extraits dans leur ordre ;
 ///   - séparer : un nouveau dossier, un fichier par extrait ;
 /// « Precise » réencode ; sinon les flux sont copiés quand les extraits le permettent.

@@ -45,10 +45,10 @@ internal static class ImageTools
     }
 
     /// <summary>Qualité selon le format de sortie. Rien pour PNG, BMP et TIFF.</summary>
-    public static void ApplyQuality(MagickImage im, string oe)
+    public static void ApplyQuality(MagickImage im, string outExt)
     {
-        if (oe is "jpg" or "webp") im.Quality = (uint)JpegStd;
-        else if (oe == "avif") im.Quality = (uint)AvifStd;
+        if (outExt is "jpg" or "webp") im.Quality = JpegStd;
+        else if (outExt == "avif") im.Quality = AvifStd;
     }
 
     /// <summary>
