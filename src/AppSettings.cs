@@ -1,6 +1,6 @@
 namespace NordeTra;
 
-// État & paramètres utilisateur en JSON (%AppData%\ClementineConvert\settings.json).
+// État & paramètres utilisateur en JSON (%AppData%\NordeTra\settings.json).
 public sealed class AppSettings {
     public bool WheelOnDrag { get; set; } = true;          // roulette visible seulement pendant un drag
     public bool AltOpensOptions { get; set; } = true;      // Alt pendant le drag

@@ -32,10 +32,9 @@ var cv=new Canvas{Width=W,Height=H,IsHitTestVisible=false};
 Content=cv;
 for(int k=Math.Min(3,files.Count)-1;k>=0;k--)
 {
-int n=k;
-double rot=n==0?0:(n==1?6:-6);
-double dx=n==0?0:(n==1?5:-5);
-double dy=n==0?0:-3;
+double rot=k==0?0:(k==1?6:-6);
+double dx=k==0?0:(k==1?5:-5);
+double dy=k==0?0:-3;
 var img=new Image{Stretch=System.Windows.Media.Stretch.Uniform,IsHitTestVisible=false};
 var clip=new Border{Width=Card,Height=Card,CornerRadius=new CornerRadius(8),Child=img};
 clip.Clip=new System.Windows.Media.RectangleGeometry(new Rect(0,0,Card,Card),8,8);
@@ -53,7 +52,7 @@ tile.Children.Add(frame);
 Canvas.SetLeft(tile,CardX);
 Canvas.SetTop(tile,CardY);
 cv.Children.Add(tile);
-_=ThumbnailProvider.GetAsync(files[n],160).ContinueWith(t=>
+_=ThumbnailProvider.GetAsync(files[k],160).ContinueWith(t=>
 {
 if(t.Result is null) return;
 Dispatcher.BeginInvoke(new Action(()=>img.Source=t.Result));
@@ -110,8 +109,8 @@ NativeMethods.SetWindowPos(h,new IntPtr(-1),x-(int)(56*scale),y-(int)(92*scale),
 /// </summary>
 public sealed class DragWheelController:IDisposable
 {
-const int WM_MOVE=0x200,WM_DOWN=0x201,WM_UP=0x202;
-const int VK_SHIFT=0x10,VK_ALT=0x12;
+const int WM_MOUSEMOVE=0x200,WM_LBUTTONDOWN=0x201,WM_LBUTTONUP=0x202;
+const int VK_SHIFT=0x10,VK_MENU=0x12;
 readonly AppSettings settings;
 readonly Action<LogEntry> log;
 readonly NativeMethods.LowLevelMouseProc callback;
@@ -148,9 +147,9 @@ try
 var hs=Marshal.PtrToStructure<NativeMethods.MSLLHOOKSTRUCT>(l);
 switch(w.ToInt32())
 {
-case WM_DOWN:Start(hs.pt);break;
-case WM_MOVE:Move(hs.pt);break;
-case WM_UP:End();break;
+case WM_LBUTTONDOWN:Start(hs.pt);break;
+case WM_MOUSEMOVE:Move(hs.pt);break;
+case WM_LBUTTONUP:End();break;
 }
 }
 catch{}
@@ -221,7 +220,7 @@ void Poll()
 {
 if(!armed||!moved||!NativeMethods.IsDown(NativeMethods.VK_LBUTTON)) return;
 bool main=NativeMethods.IsDown(VK_SHIFT);
-bool alt=NativeMethods.IsDown(VK_ALT);
+bool alt=NativeMethods.IsDown(VK_MENU);
 bool options=!main&&alt&&settings.AltOpensOptions;
 if(options) Ensure();
 if(!main&&!(options&&optionItems!.Length>0))

@@ -125,9 +125,9 @@ internal static class ExplorerSelection
             dynamic windows = shell.Windows();
             object location = 0;
             object? none = null;
-            dynamic? all = windows.FindWindowSW(ref location, ref none, SWC_DESKTOP, out hwnd, SWFO_NEEDDISPATCH);
-            if (all != null)
-                return ReadSelection((object)all.Document);
+            dynamic? desktop = windows.FindWindowSW(ref location, ref none, SWC_DESKTOP, out hwnd, SWFO_NEEDDISPATCH);
+            if (desktop != null)
+                return ReadSelection((object)desktop.Document);
         }
         catch
         {

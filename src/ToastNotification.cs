@@ -75,7 +75,7 @@ internal static class ToastNotification
         }
     }
 
-    private static Brush B(string key, Brush fallback)
+    private static Brush BrushOr(string key, Brush fallback)
     {
         try
         {
@@ -241,10 +241,10 @@ internal static class ToastNotification
                 }
             };
 
-            var rowBg = B(warning ? "WarnRowBg" : "ErrRowBg", Brushes.LightGray);
-            var rowText = B(warning ? "WarnRowText" : "ErrRowText", Brushes.Black);
-            var btnBg = B(warning ? "WarnBtnBg" : "ErrBtnBg", Brushes.Gray);
-            var btnText = B(warning ? "WarnBtnText" : "ErrBtnText", Brushes.White);
+            var rowBg = BrushOr(warning ? "WarnRowBg" : "ErrRowBg", Brushes.LightGray);
+            var rowText = BrushOr(warning ? "WarnRowText" : "ErrRowText", Brushes.Black);
+            var btnBg = BrushOr(warning ? "WarnBtnBg" : "ErrBtnBg", Brushes.Gray);
+            var btnText = BrushOr(warning ? "WarnBtnText" : "ErrBtnText", Brushes.White);
 
             // Badge + titre côte à côte, en grille pour ne jamais chevaucher.
             var header = new Grid { HorizontalAlignment = System.Windows.HorizontalAlignment.Stretch };
@@ -365,10 +365,10 @@ internal static class ToastNotification
             WindowStartupLocation = WindowStartupLocation.Manual;
             UseLayoutRounding = true;
 
-            var fg = B("Text", Brushes.Black);
-            var muted = B("Muted", Brushes.Gray);
-            var accent = B("Accent", Brushes.Orange);
-            var accentText = B("AccentText", Brushes.White);
+            var fg = BrushOr("Text", Brushes.Black);
+            var muted = BrushOr("Muted", Brushes.Gray);
+            var accent = BrushOr("Accent", Brushes.Orange);
+            var accentText = BrushOr("AccentText", Brushes.White);
 
             var header = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal, HorizontalAlignment = System.Windows.HorizontalAlignment.Left };
             if (kind == "ok")
@@ -419,15 +419,15 @@ internal static class ToastNotification
                     try { action(); } finally { Close(); }
                 }, true));
             }
-            buttons.Children.Add(Pill(Lx.T("btn_close"), null, B("NavHover", Brushes.LightGray), fg, (_, _) => Close(), true));
+            buttons.Children.Add(Pill(Lx.T("btn_close"), null, BrushOr("NavHover", Brushes.LightGray), fg, (_, _) => Close(), true));
             content.Children.Add(buttons);
 
             var border = new Border
             {
                 Margin = new Thickness(12),
                 CornerRadius = new CornerRadius(8),
-                Background = B("Card", Brushes.White),
-                BorderBrush = B("Stroke", Brushes.LightGray),
+                Background = BrushOr("Card", Brushes.White),
+                BorderBrush = BrushOr("Stroke", Brushes.LightGray),
                 BorderThickness = new Thickness(1),
                 Padding = new Thickness(16),
                 Child = content,

@@ -18,7 +18,7 @@ public partial class UpdateDialog : Window
         Loaded += async (_, _) => await CheckAsync();
     }
 
-    private void Show(string status, string? action, string newMode)
+    private void SetState(string status, string? action, string newMode)
     {
         StatusText.Text = status;
         mode = newMode;
@@ -34,26 +34,26 @@ public partial class UpdateDialog : Window
         Bar.Visibility = Visibility.Collapsed;
         if (!Updater.IsInstalled)
         {
-            Show(Lx.T("upd_notinstalled"), Lx.T("upd_site"), "site");
+            SetState(Lx.T("upd_notinstalled"), Lx.T("upd_site"), "site");
             return;
         }
 
-        Show(Lx.T("upd_checking"), null, "none");
+        SetState(Lx.T("upd_checking"), null, "none");
         try
         {
             info = await Updater.CheckAsync();
             if (info is null)
             {
-                Show(Lx.T("upd_latest"), null, "none");
+                SetState(Lx.T("upd_latest"), null, "none");
             }
             else
             {
-                Show(Lx.T("upd_available", Updater.VersionOf(info)), Lx.T("upd_download"), "download");
+                SetState(Lx.T("upd_available", Updater.VersionOf(info)), Lx.T("upd_download"), "download");
             }
         }
         catch (Exception ex)
         {
-            Show(Lx.T("upd_error", ex.Message), Lx.T("upd_retry"), "retry");
+            SetState(Lx.T("upd_error", ex.Message), Lx.T("upd_retry"), "retry");
         }
     }
 
@@ -98,7 +98,7 @@ public partial class UpdateDialog : Window
             {
                 ActionButton.IsEnabled = true;
                 Bar.Visibility = Visibility.Collapsed;
-                Show(Lx.T("upd_error", ex.Message), Lx.T("upd_retry"), "retry");
+                SetState(Lx.T("upd_error", ex.Message), Lx.T("upd_retry"), "retry");
             }
         }
     }

@@ -94,9 +94,9 @@ namespace NordeTra
                 string? expected = null;
                 try
                 {
-                    var sha = http.GetStringAsync(BaseUrl + "checksums.sha256", ct).GetAwaiter().GetResult();
-                    var line = Regex.Match(sha, "([0-9a-fA-F]{64})\\s+\\*?" + Regex.Escape(Asset));
-                    if (line.Success) expected = line.Groups[1].Value;
+                    var checksums = http.GetStringAsync(BaseUrl + "checksums.sha256", ct).GetAwaiter().GetResult();
+                    var match = Regex.Match(checksums, "([0-9a-fA-F]{64})\\s+\\*?" + Regex.Escape(Asset));
+                    if (match.Success) expected = match.Groups[1].Value;
                 }
                 catch (OperationCanceledException) { throw; }
                 catch { /* checksum sidecars are best-effort; a missing one must not block an install. */ }

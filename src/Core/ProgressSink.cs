@@ -11,7 +11,7 @@ public sealed record WheelItem(string Key, string Label);
 public sealed class ProgressSink
 {
     /// <summary>
-    /// A job started. Carries the engine status line.
+    /// A job started. Carries its title and the name of its first file.
     /// </summary>
     public Action<string, string>? Begin;
 
