@@ -99,7 +99,7 @@ public partial class CompressDialog : Window
         return (sum, fits);
     }
 
-    private void Show(TextBlock block, (long Size, bool Fits) r)
+    private void ShowEstimate(TextBlock block, (long Size, bool Fits) r)
     {
         block.Text = Lx.T("cmp_est", Fmt.Size(r.Size)) + (size0 > 0 ? $" ({Fmt.Delta(size0, r.Size)})" : "");
         block.SetResourceReference(TextBlock.ForegroundProperty, r.Fits ? "MutedBrush" : "WarnBrush");
@@ -115,7 +115,7 @@ public partial class CompressDialog : Window
             {
                 var r = await Task.Run(() => Guess(level, 0));
                 if (closed) return;
-                Show(block, r);
+                ShowEstimate(block, r);
             }
             catch { if (!closed) block.Text = "?"; }
         }
@@ -140,7 +140,7 @@ public partial class CompressDialog : Window
         try
         {
             var r = await Task.Run(() => Guess("target", target));
-            if (!closed && my == token) Show(TargetEst, r);
+            if (!closed && my == token) ShowEstimate(TargetEst, r);
         }
         catch { if (!closed && my == token) TargetEst.Text = "?"; }
     }

@@ -95,10 +95,10 @@ internal static class EditMedia
     static bool AudioPass(string ff, MediaInfo info, bool withProxy)
     {
         var proxy = withProxy ? Path.Combine(Path.GetTempPath(), "cc_prev_" + Guid.NewGuid().ToString("N") + ".wav") : null;
-        var long_ = info.Duration > 900;
+        var isLong = info.Duration > 900;
         var psi = new ProcessStartInfo(ff) { UseShellExecute = false, CreateNoWindow = true, RedirectStandardOutput = true, RedirectStandardError = true };
         List<string> a = ["-v", "error", "-y", "-i", info.File, "-map", "0:a:0", "-vn", "-ac", "1", "-ar", "8000", "-f", "s16le", "pipe:1"];
-        if (proxy != null) a.AddRange(["-map", "0:a:0", "-vn", "-ac", long_ ? "1" : "2", "-ar", long_ ? "22050" : "44100", "-c:a", "pcm_s16le", proxy]);
+        if (proxy != null) a.AddRange(["-map", "0:a:0", "-vn", "-ac", isLong ? "1" : "2", "-ar", isLong ? "22050" : "44100", "-c:a", "pcm_s16le", proxy]);
         foreach (var x in a) psi.ArgumentList.Add(x);
         using var p = Process.Start(psi) ?? throw new InvalidOperationException(Lx.T("cv_ffmpeg"));
         p.StandardError.ReadToEndAsync();

@@ -156,11 +156,11 @@ public sealed class EditTimeline : FrameworkElement
             var w = blocks[dragIdx].w;
             var ghost = new Rect(dragX - w / 2, RulerH, w, 72);
             dc.DrawRoundedRectangle(new SolidColorBrush(Color.FromArgb(70, 208, 110, 20)), new Pen(Theme.Brush("Accent"), 2), ghost, 6, 6);
-            var idx = InsertX(DropIndex(dragX, blocks), blocks);
+            var insertX = InsertX(DropIndex(dragX, blocks), blocks);
             var halo = new Pen(new SolidColorBrush(Color.FromArgb(170, 0, 0, 0)), 6) { StartLineCap = PenLineCap.Round, EndLineCap = PenLineCap.Round };
             var line = new Pen(Brushes.White, 3) { StartLineCap = PenLineCap.Round, EndLineCap = PenLineCap.Round };
-            dc.DrawLine(halo, new Point(idx, 18), new Point(idx, TrackTop + TrackH + 10));
-            dc.DrawLine(line, new Point(idx, 18), new Point(idx, TrackTop + TrackH + 10));
+            dc.DrawLine(halo, new Point(insertX, 18), new Point(insertX, TrackTop + TrackH + 10));
+            dc.DrawLine(line, new Point(insertX, 18), new Point(insertX, TrackTop + TrackH + 10));
         }
         // Playhead with round cap.
         var px = XAt(position, blocks);

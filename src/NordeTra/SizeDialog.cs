@@ -21,7 +21,7 @@ public partial class SizeDialog : Window
     private readonly long size0;
     private readonly string ext = "?";
     private readonly DispatcherTimer debounce;
-    private ResizeEstimator? est;
+    private ResizeEstimator? estimator;
     private int token;
     private bool updating;
 
@@ -30,8 +30,8 @@ public partial class SizeDialog : Window
         file = path;
         try
         {
-            var (a, b, s, e) = ImageTools.Inspect(path);
-            w0 = a; h0 = b; size0 = s; ext = e.ToUpperInvariant();
+            (w0, h0, size0, var e) = ImageTools.Inspect(path);
+            ext = e.ToUpperInvariant();
         }
         catch { }
         InitializeComponent();
@@ -59,7 +59,7 @@ public partial class SizeDialog : Window
         debounce = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(200) };
         debounce.Tick += (s, e) => { debounce.Stop(); _ = EstimateAsync(); };
         Loaded += (s, e) => { WBox.Focus(); WBox.SelectAll(); _ = EstimateAsync(); };
-        Closed += (s, e) => { debounce.Stop(); est?.Dispose(); };
+        Closed += (s, e) => { debounce.Stop(); estimator?.Dispose(); };
     }
 
     private void OnEdit(bool fromW)
@@ -108,19 +108,19 @@ public partial class SizeDialog : Window
         DeltaText.Text = "";
         try
         {
-            est ??= new ResizeEstimator(file);
-            long est2 = await est.EstimateAsync(w, h);
+            estimator ??= new ResizeEstimator(file);
+            long estimate = await estimator.EstimateAsync(w, h);
             if (my != token) return;
-            NewSize.Text = Fmt.Size(est2);
+            NewSize.Text = Fmt.Size(estimate);
             if (size0 > 0)
             {
-                string d = Fmt.Delta(size0, est2);
-                if (est2 < size0)
+                string d = Fmt.Delta(size0, estimate);
+                if (estimate < size0)
                 {
                     DeltaText.Text = Lx.T("size_lighter", d);
                     DeltaText.SetResourceReference(TextBlock.ForegroundProperty, "GoodBrush");
                 }
-                else if (est2 > size0)
+                else if (estimate > size0)
                 {
                     DeltaText.Text = Lx.T("size_heavier", d);
                     DeltaText.SetResourceReference(TextBlock.ForegroundProperty, "WarnBrush");

@@ -38,7 +38,7 @@ public sealed class LibreOfficeCard : UserControl
         Loaded += (_, _) => { if (!initialized) Build(); Refresh(); };
     }
 
-    private Button B(string text, string style, RoutedEventHandler click)
+    private Button AddButton(string text, string style, RoutedEventHandler click)
     {
         var b = new Button { Content = text, Style = (Style)FindResource(style), Margin = new Thickness(0, 0, 8, 8) };
         b.Click += click;
@@ -77,12 +77,12 @@ public sealed class LibreOfficeCard : UserControl
         root.Children.Add(bar);
         root.Children.Add(actions);
 
-        download = B(T("Télécharger LibreOffice", "Download LibreOffice"), "PrimaryButton", async (_, e) => await StartDownloadAsync());
-        copy = B(T("Utiliser ma copie…", "Use my copy…"), "SecondaryButton", (_, e) => UseCopy());
-        launch = B(T("Lancer l’installation", "Run installer"), "PrimaryButton", async (_, e) => await LaunchAsync());
-        check = B(T("Revérifier", "Check again"), "SecondaryButton", (_, e) => CheckInstalled());
-        cancel = B(T("Annuler", "Cancel"), "SecondaryButton", (_, e) => cts?.Cancel());
-        remove = B(EngineState.Remove, "EngineRemoveButton", (_, e) => Remove());
+        download = AddButton(T("Télécharger LibreOffice", "Download LibreOffice"), "PrimaryButton", async (_, e) => await StartDownloadAsync());
+        copy = AddButton(T("Utiliser ma copie…", "Use my copy…"), "SecondaryButton", (_, e) => UseCopy());
+        launch = AddButton(T("Lancer l’installation", "Run installer"), "PrimaryButton", async (_, e) => await LaunchAsync());
+        check = AddButton(T("Revérifier", "Check again"), "SecondaryButton", (_, e) => CheckInstalled());
+        cancel = AddButton(T("Annuler", "Cancel"), "SecondaryButton", (_, e) => cts?.Cancel());
+        remove = AddButton(EngineState.Remove, "EngineRemoveButton", (_, e) => Remove());
 
         var outer = new Border
         {
