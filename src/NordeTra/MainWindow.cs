@@ -28,7 +28,7 @@ public sealed class MainWindow : Window
     private Button ffInstall = null!, ffRestore = null!, ffRemove = null!, ffCancel = null!;
     private CancellationTokenSource? ffCts;
     private FrameworkElement enginesPage = null!;
-    private DragWheelController? hook;
+    private DragWheelController? dragWheel;
     private System.Windows.Forms.NotifyIcon? tray;
     private LogEntry? last;
     private bool quitting, hinted;
@@ -54,7 +54,7 @@ public sealed class MainWindow : Window
         FfmpegManager.Changed = () => Dispatcher.BeginInvoke(RefreshFfmpeg);
         try
         {
-            hook = new DragWheelController(settings, Log);
+            dragWheel = new DragWheelController(settings, Log);
             status.Text = Lx.T("ready");
         }
         catch (Exception ex)
@@ -87,7 +87,7 @@ public sealed class MainWindow : Window
 
         var collapse = new Button { Content = Glyph("\uE700"), Style = S("GhostButton"), BorderThickness = new Thickness(0),
             HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 0, 0, 12) };
-        collapse.Click += (_, _) => { settings.SidebarCollapsed = !settings.SidebarCollapsed; settings.Save(); Collapse(); };
+        collapse.Click += (_, _) => { settings.SidebarCollapsed = !settings.SidebarCollapsed; settings.Save(); ApplySidebarState(); };
         nav.Children.Add(collapse);
         AddPage("\uE80F", Lx.T("feat_title"), FeaturesPage());
         AddPage("\uE81C", Lx.T("hist_title"), Scroll(history));
@@ -95,7 +95,7 @@ public sealed class MainWindow : Window
         enginesPage = AddPage("\uE90F", T("Moteurs", "Engines"), Scroll(EnginesPage()));
         AddPage("\uE946", T("À propos", "About"), Scroll(AboutPage()));
         BuildOptions();
-        Collapse();
+        ApplySidebarState();
         ShowPage(navItems[0].page);
         Loaded += (_, _) => FirstShown();
     }
@@ -104,8 +104,8 @@ public sealed class MainWindow : Window
     public void PrepareQuit()
     {
         quitting = true;
-        hook?.Dispose();
-        hook = null;
+        dragWheel?.Dispose();
+        dragWheel = null;
         if (tray is not null)
         {
             tray.Visible = false;
@@ -585,7 +585,7 @@ public sealed class MainWindow : Window
         }
     }
 
-    private void Collapse()
+    private void ApplySidebarState()
     {
         nav.Width = settings.SidebarCollapsed ? 56 : 200;
         foreach (var (_, label, _) in navItems) label.Visibility = settings.SidebarCollapsed ? Visibility.Collapsed : Visibility.Visible;

@@ -127,16 +127,16 @@ public partial class OnboardingWindow : Window
     // Étape « 1. », puis étape « 2. » suivie des touches à enfoncer.
     private void AddSteps(params string[] keys)
     {
-        var s1 = Label("1.  " + Lx.T("onb_s1"), 15, Ink);
-        Canvas.SetLeft(s1, 473);
-        Canvas.SetTop(s1, 181);
-        Extras.Children.Add(s1);
+        var step1 = Label("1.  " + Lx.T("onb_s1"), 15, Ink);
+        Canvas.SetLeft(step1, 473);
+        Canvas.SetTop(step1, 181);
+        Extras.Children.Add(step1);
 
         // « 2. » en ligne, puis les touches en suivant
         var row = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
-        var two = Label("2.  " + Lx.T("onb_s2"), 15, Ink);
-        two.VerticalAlignment = VerticalAlignment.Center;
-        row.Children.Add(two);
+        var step2 = Label("2.  " + Lx.T("onb_s2"), 15, Ink);
+        step2.VerticalAlignment = VerticalAlignment.Center;
+        row.Children.Add(step2);
         for (var i = 0; i < keys.Length; i++)
         {
             if (i > 0)
@@ -290,7 +290,7 @@ public partial class OnboardingWindow : Window
                     TitleText.Text = Lx.T("onb_t2");
                     BodyText.Text = Lx.T("onb_p2");
                     // La combinaison dépend du réglage alternatif
-                    AddSteps(settings.AltOpensOptions ? (string[])["ALT"] : (string[])["SHIFT", "ALT"]);
+                    AddSteps(settings.AltOpensOptions ? ["ALT"] : ["SHIFT", "ALT"]);
                     break;
                 case 3:
                     TitleText.Text = Lx.T("onb_t3");

@@ -50,8 +50,7 @@ internal static class PdfCompress
         try
         {
             var file = Windows.Storage.StorageFile.GetFileFromPathAsync(Path.GetFullPath(src)).AsTask().GetAwaiter().GetResult();
-            var doc = Windows.Data.Pdf.PdfDocument.LoadFromFileAsync(file).AsTask().GetAwaiter().GetResult();
-            return doc;
+            return Windows.Data.Pdf.PdfDocument.LoadFromFileAsync(file).AsTask().GetAwaiter().GetResult();
         }
         catch (Exception ex)
         {

@@ -20,13 +20,13 @@ namespace NordeTra
             int n = (int)doc.PageCount;
             if (n == 0) throw new InvalidOperationException(Lx.T("pdf_empty_doc"));
 
-            string assembled = null;
+            string pagesDir = null;
             string saveDir = dir;
             if (n > 1)
             {
-                assembled = Converter.UniqueDir(dir, name);
-                Directory.CreateDirectory(assembled);
-                saveDir = assembled;
+                pagesDir = Converter.UniqueDir(dir, name);
+                Directory.CreateDirectory(pagesDir);
+                saveDir = pagesDir;
             }
 
             string first = "";
@@ -42,13 +42,13 @@ namespace NordeTra
                     using var bmp = SkiaSharp.SKBitmap.Decode(png) ?? throw new InvalidOperationException(Lx.T("cv_image"));
                     bytes = Converter.EncodeBitmap(bmp, fmt);
                 }
-                string file2 = n == 1
+                string pagePath = n == 1
                     ? Converter.UniquePath(saveDir, name, fmt)
                     : Path.Combine(saveDir, $"{name}_page_{i + 1:000}.{fmt}");
-                File.WriteAllBytes(file2, bytes);
-                if (i == 0) first = file2;
+                File.WriteAllBytes(pagePath, bytes);
+                if (i == 0) first = pagePath;
             }
-            return assembled ?? first;
+            return pagesDir ?? first;
         }
 
         static byte[] Render(Windows.Data.Pdf.PdfPage p)

@@ -69,7 +69,7 @@ internal static class TextTools
         if (line.Length == 0) { yield return ""; yield break; }
         while (line.Length > 0)
         {
-            int n = (int)font.BreakText(line, width);
+            int n = font.BreakText(line, width);
             if (n >= line.Length) { yield return line; yield break; }
             n = Math.Max(n, 1);
             int cut = line.LastIndexOf(' ', n);
