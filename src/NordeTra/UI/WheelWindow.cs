@@ -15,8 +15,6 @@ using System.Windows.Threading;
 using Path = System.Windows.Shapes.Path;
 using Point = System.Windows.Point;
 using Size = System.Windows.Size;
-using StreamGeometry = System.Windows.Media.StreamGeometry;
-using Geo = System.Windows.Media.Geometry;
 using Brushes = System.Windows.Media.Brushes;
 
 namespace NordeTra;
@@ -43,8 +41,8 @@ public sealed class WheelWindow : Window
     readonly ConcurrentDictionary<string, ImageSession> sessions = new(); // decode cacheado de UNA imagen
     readonly SemaphoreSlim gate = new(3);
     bool shown;
-    Image shadowA = null!;
-    static ImageSource? shadowAImg;
+    Image outerShadow = null!;
+    static ImageSource? outerShadowImg;
     Canvas canvas = null!;
     TextBlock? center;
     Path spinner = null!;
@@ -53,7 +51,7 @@ public sealed class WheelWindow : Window
     int hoverToken;
     // animacion de entrada (pop)
     readonly ScaleTransform openScale = new(1, 1, C, C);
-    readonly List<(ScaleTransform x, ScaleTransform y, TextBlock t)> intro = new();
+    readonly List<(ScaleTransform Slice, ScaleTransform Text, TextBlock Label)> intro = new();
     readonly List<UIElement> fade = new();        // siempre-visible que aparece al abrir
     readonly List<UIElement> baseEls = new();     // anillo, hub y sombra del frame actual
     const int PopMs = 240, StaggerMs = 28, OutMs = 170, OutStaggerMs = 18;
@@ -84,8 +82,8 @@ public sealed class WheelWindow : Window
         canvas = new Canvas { Width = S, Height = S, RenderTransform = openScale };
         Canvas.SetLeft(canvas, OX); Canvas.SetTop(canvas, OY);
         var layer = new Canvas { Width = W, Height = H, Background = new SolidColorBrush(Color.FromArgb(1, 0, 0, 0)) };
-        shadowA = new Image { Source = ShadowA(), Width = W, Height = H, IsHitTestVisible = false };
-        layer.Children.Add(shadowA); layer.Children.Add(canvas);
+        outerShadow = new Image { Source = OuterShadow(), Width = W, Height = H, IsHitTestVisible = false };
+        layer.Children.Add(outerShadow); layer.Children.Add(canvas);
         Content = layer;
         Draw(items, label);
 
@@ -113,10 +111,10 @@ public sealed class WheelWindow : Window
         SourceInitialized += (_, _) =>
         {
             var h = new System.Windows.Interop.WindowInteropHelper(this).Handle;
-            int ex = NativeMethods.GetWindowLong(h, -20);    // GWL_EXSTYLE
-            ex |= 0x80;                                      // WS_EX_TOOLWINDOW
-            if (dragMode) ex |= 0x08000000;                  // WS_EX_NOACTIVATE
-            NativeMethods.SetWindowLong(h, -20, ex);
+            int ex = NativeMethods.GetWindowLong(h, NativeMethods.GWL_EXSTYLE);
+            ex |= NativeMethods.WS_EX_TOOLWINDOW;
+            if (dragMode) ex |= NativeMethods.WS_EX_NOACTIVATE;
+            NativeMethods.SetWindowLong(h, NativeMethods.GWL_EXSTYLE, ex);
         };
     }
 
@@ -129,7 +127,7 @@ public sealed class WheelWindow : Window
         sessions.Clear();
     }
 
-    string Shown => currentLabel;
+    string CenterLabel => currentLabel;
 
     // reemplaza el contenido vivo (Alt tambien durante el drag): rootItems nuevo,
     // children del hover anterior descartados, vuelta a la raiz.
@@ -230,7 +228,7 @@ public sealed class WheelWindow : Window
             lab.BeginAnimation(OpacityProperty, new DoubleAnimation(0, TimeSpan.FromMilliseconds(OutMs - 50)) { BeginTime = begin });
         }
         int total = Math.Max(0, n - 1) * OutStaggerMs;
-        foreach (var u in fadeAll())
+        foreach (var u in FadeElements())
             u.BeginAnimation(OpacityProperty, new DoubleAnimation(0, TimeSpan.FromMilliseconds(OutMs))
             { BeginTime = TimeSpan.FromMilliseconds(total / 2) });
         var timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(total + OutMs + 30) };
@@ -238,10 +236,10 @@ public sealed class WheelWindow : Window
         timer.Start();
     }
 
-    IEnumerable<UIElement> fadeAll()
+    IEnumerable<UIElement> FadeElements()
     {
         foreach (var b in baseEls) yield return b;
-        yield return shadowA!;
+        yield return outerShadow!;
         if (center != null) yield return center;
     }
 
@@ -363,11 +361,11 @@ public sealed class WheelWindow : Window
     void OnLeave()
     {
         hoverToken++; // descarta un resultado que llegue tarde
-        if (!Busy && !closed && center != null) { StopLoading(); SetCenterText(Shown); }
+        if (!Busy && !closed && center != null) { StopLoading(); SetCenterText(CenterLabel); }
     }
 
     // arco del spinner: 3/4 de circulo de radio 18 alrededor del centro.
-    static Geo ArcGeometry()
+    static Geometry ArcGeometry()
     {
         var g = new StreamGeometry();
         using (var c = g.Open())
@@ -391,7 +389,7 @@ public sealed class WheelWindow : Window
         var (ring, track, hub, shadow) = AddBase(canvas, n);
         baseEls.Clear(); baseEls.AddRange(new UIElement[] { ring, track, hub, shadow });
         shadow.Opacity = 0; fade.Add(shadow);
-        if (anim) foreach (var b in new UIElement[] { ring, track, hub, shadowA! }) { b.Opacity = 0; fade.Add(b); }
+        if (anim) foreach (var b in new UIElement[] { ring, track, hub, outerShadow! }) { b.Opacity = 0; fade.Add(b); }
         var fill = SliceFill(Theme.IsDark);
         for (int i = 0; i < n; i++)
         {
@@ -440,7 +438,7 @@ public sealed class WheelWindow : Window
 
     // porcion i de n: anillo RI..RO con un gap de 2*gR entre porciones y esquinas
     // redondeadas (radio ROUT contra el borde exterior, RIN contra el interior).
-    static Geo Sector(int i, int n)
+    static Geometry Sector(int i, int n)
     {
         if (n == 1)
         {
@@ -555,16 +553,16 @@ public sealed class WheelWindow : Window
     static ImageSource RenderLayer(Canvas cv)
     {
         cv.Measure(new Size(W, H)); cv.Arrange(new Rect(0, 0, W, H));
-        var rtb = new System.Windows.Media.Imaging.RenderTargetBitmap(530, 459, 96, 96, System.Windows.Media.PixelFormats.Pbgra32);
+        var rtb = new System.Windows.Media.Imaging.RenderTargetBitmap((int)W, (int)H, 96, 96, System.Windows.Media.PixelFormats.Pbgra32);
         rtb.Render(cv); rtb.Freeze();
         return rtb;
     }
 
     // sombra exterior de la rueda, cacheada: halo calido desplazado en capas
     // + sombra negra difusa recortada fuera del disco.
-    static ImageSource ShadowA()
+    static ImageSource OuterShadow()
     {
-        if (shadowAImg != null) return shadowAImg;
+        if (outerShadowImg != null) return outerShadowImg;
         var cv = new Canvas { Width = W, Height = H };
         foreach (var (off, blur, op) in new[] { (5.0, 5.5, 0.04), (20.0, 10.0, 0.04), (46.0, 14.0, 0.02), (82.0, 16.5, 0.01) })
         {
@@ -573,14 +571,14 @@ public sealed class WheelWindow : Window
             Canvas.SetLeft(el, CX + off - 386 / 2); Canvas.SetTop(el, CY - 386 / 2);
             cv.Children.Add(el);
         }
-        var a1v = new Canvas { Width = W, Height = H, Clip = new CombinedGeometry(
+        var outsideDisc = new Canvas { Width = W, Height = H, Clip = new CombinedGeometry(
             GeometryCombineMode.Exclude, new RectangleGeometry(new Rect(0, 0, W, H)),
             new EllipseGeometry(new Point(CX, CY), RD, RD)) };
         var ring = new Ellipse { Width = RD * 2, Height = RD * 2, Fill = Brushes.Black, Opacity = 0.08,
             Effect = new BlurEffect { Radius = 22, RenderingBias = RenderingBias.Quality } };
-        Canvas.SetLeft(ring, 22.047); Canvas.SetTop(ring, 37.049); a1v.Children.Add(ring);
-        cv.Children.Add(a1v);
-        return shadowAImg = RenderLayer(cv);
+        Canvas.SetLeft(ring, 22.047); Canvas.SetTop(ring, 37.049); outsideDisc.Children.Add(ring);
+        cv.Children.Add(outsideDisc);
+        return outerShadowImg = RenderLayer(cv);
     }
 
     // sombra difusa de las porciones, desplazada 4px hacia abajo.
@@ -611,7 +609,7 @@ public sealed class WheelWindow : Window
         {
             Width = 2 * padX, Height = H, Background = Brushes.Transparent,
         };
-        var shadow = new Image { Source = ShadowA(), Width = W, Height = H, IsHitTestVisible = false };
+        var shadow = new Image { Source = OuterShadow(), Width = W, Height = H, IsHitTestVisible = false };
         Canvas.SetLeft(shadow, padX - CX);
         host.Children.Add(shadow);
 
@@ -727,14 +725,14 @@ public sealed class WheelWindow : Window
         int cx = (int)Math.Round(CX * dpi);
         int cy = (int)Math.Round(CY * dpi);
         int r = (int)Math.Round(RD * dpi);
-        int vx = NativeMethods.GetSystemMetrics(76);   // SM_XVIRTUALSCREEN
-        int vy = NativeMethods.GetSystemMetrics(77);   // SM_YVIRTUALSCREEN
-        int vw = NativeMethods.GetSystemMetrics(78);   // SM_CXVIRTUALSCREEN
-        int vh = NativeMethods.GetSystemMetrics(79);   // SM_CYVIRTUALSCREEN
+        int vx = NativeMethods.GetSystemMetrics(NativeMethods.SM_XVIRTUALSCREEN);
+        int vy = NativeMethods.GetSystemMetrics(NativeMethods.SM_YVIRTUALSCREEN);
+        int vw = NativeMethods.GetSystemMetrics(NativeMethods.SM_CXVIRTUALSCREEN);
+        int vh = NativeMethods.GetSystemMetrics(NativeMethods.SM_CYVIRTUALSCREEN);
         int left = Math.Max(vx - (cx - r), Math.Min(x - cx, vx + vw - (cx + r)));
         int top = Math.Max(vy - (cy - r), Math.Min(y - cy, vy + vh - (cy + r)));
-        // HWND_TOPMOST, SWP_NOACTIVATE | SWP_SHOWWINDOW
-        NativeMethods.SetWindowPos(hwnd, new IntPtr(-1), left, top, w, h, 0x50u);
+        // HWND_TOPMOST
+        NativeMethods.SetWindowPos(hwnd, new IntPtr(-1), left, top, w, h, NativeMethods.SWP_NOACTIVATE | NativeMethods.SWP_SHOWWINDOW);
         shown = true;
         PlayOpenAnimation();
         PlayIntro();
