@@ -336,7 +336,7 @@ internal static class MetadataTools
     // appartient au conteneur, à un flux ou à un chapitre ; une ligne « : suite » prolonge la valeur.
     private static void ReadMedia(string path, List<MetaEntry> list)
     {
-        string[] lines = VideoTools.Banner(FfmpegManager.Ensure(), path).Split('\n');
+        string[] lines = VideoTools.InputInfo(FfmpegManager.Ensure(), path).Split('\n');
 
         string? group = null;
         int depth = -1;

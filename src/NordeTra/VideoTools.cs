@@ -27,7 +27,7 @@ internal static class VideoTools
     // ---------------------------------------------------------------- lecture de l’entrée
 
     // Ce que « ffmpeg -i fichier » affiche de l’entrée (il finit en erreur faute de sortie : c’est attendu).
-    internal static string Banner(string ff, string src) => Output(ff, "-hide_banner", "-nostdin", "-i", src);
+    internal static string InputInfo(string ff, string src) => Output(ff, "-hide_banner", "-nostdin", "-i", src);
 
     static string Output(string ff, params string[] args)
     {
@@ -44,40 +44,40 @@ internal static class VideoTools
     static double Seconds(Match m) => int.Parse(m.Groups[1].Value) * 3600 + int.Parse(m.Groups[2].Value) * 60
         + double.Parse(m.Groups[3].Value, CultureInfo.InvariantCulture);
 
-    public static double? Duration(string ff, string src) => Duration(Banner(ff, src));
+    public static double? Duration(string ff, string src) => Duration(InputInfo(ff, src));
 
-    static double? Duration(string banner)
+    static double? Duration(string info)
     {
-        var m = DurationRx.Match(banner);
+        var m = DurationRx.Match(info);
         return m.Success && Seconds(m) > 0 ? Seconds(m) : null;
     }
 
     /// <summary>Débit global du fichier en bits/s.</summary>
     public static long? Bitrate(string ff, string src)
     {
-        var m = BitrateRx.Match(Banner(ff, src));
+        var m = BitrateRx.Match(InputInfo(ff, src));
         return m.Success ? long.Parse(m.Groups[1].Value) * 1000 : null;
     }
 
-    public static (int Width, int Height)? Dimensions(string ff, string src) => Dimensions(Banner(ff, src));
+    public static (int Width, int Height)? Dimensions(string ff, string src) => Dimensions(InputInfo(ff, src));
 
     // Taille de la première piste vidéo, telle qu’affichée : ffmpeg redresse une vidéo tournée
     // (téléphone) avant ses filtres, le recadrage se fait donc dans ce repère.
-    static (int Width, int Height)? Dimensions(string banner)
+    static (int Width, int Height)? Dimensions(string info)
     {
-        var m = VideoRx.Match(banner);
+        var m = VideoRx.Match(info);
         if (!m.Success) return null;
         int w = int.Parse(m.Groups[1].Value), h = int.Parse(m.Groups[2].Value);
-        int next = banner.IndexOf("Stream #", m.Index + 1, StringComparison.Ordinal);
-        var r = RotationRx.Match(next < 0 ? banner[m.Index..] : banner[m.Index..next]);
+        int next = info.IndexOf("Stream #", m.Index + 1, StringComparison.Ordinal);
+        var r = RotationRx.Match(next < 0 ? info[m.Index..] : info[m.Index..next]);
         return r.Success && Math.Abs(int.Parse(r.Groups[1].Value)) % 180 == 90 ? (h, w) : (w, h);
     }
 
-    static bool HasAudio(string banner) => Regex.IsMatch(banner, @"Stream #\d+:\d+.*?: Audio: ");
+    static bool HasAudio(string info) => Regex.IsMatch(info, @"Stream #\d+:\d+.*?: Audio: ");
 
-    static double Fps(string banner)
+    static double Fps(string info)
     {
-        var m = FpsRx.Match(banner);
+        var m = FpsRx.Match(info);
         return m.Success ? double.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture) : 30;
     }
 
@@ -164,15 +164,15 @@ internal static class VideoTools
     /// </summary>
     internal static void EncodeJoin(string ff, IReadOnlyList<EditClip> clips, string dest, Action<double>? progress)
     {
-        var banners = clips.Select(c => c.File).Distinct(StringComparer.OrdinalIgnoreCase)
-            .ToDictionary(f => f, f => Banner(ff, f), StringComparer.OrdinalIgnoreCase);
-        string head = banners[clips[0].File];
+        var infos = clips.Select(c => c.File).Distinct(StringComparer.OrdinalIgnoreCase)
+            .ToDictionary(f => f, f => InputInfo(ff, f), StringComparer.OrdinalIgnoreCase);
+        string head = infos[clips[0].File];
         var size = Dimensions(head);
         string fit = size is { } s
             ? $"scale={s.Width & ~1}:{s.Height & ~1}:force_original_aspect_ratio=decrease:force_divisible_by=2,pad={s.Width & ~1}:{s.Height & ~1}:-1:-1"
             : Even;
         string fps = N(Fps(head));
-        bool sound = banners.Values.Any(HasAudio);
+        bool sound = infos.Values.Any(HasAudio);
         List<string> input = [];
         var graph = new System.Text.StringBuilder();
         string pads = "";
@@ -184,7 +184,7 @@ internal static class VideoTools
             graph.Append($"[{i}:v:0]{fit},setsar=1,fps={fps}[v{i}];");
             pads += $"[v{i}]";
             if (!sound) continue;
-            if (HasAudio(banners[c.File])) pads += $"[{i}:a:0]";
+            if (HasAudio(infos[c.File])) pads += $"[{i}:a:0]";
             else
             {
                 input.AddRange(["-f", "lavfi", "-t", N(c.Length), "-i", "anullsrc=r=48000:cl=stereo"]);
