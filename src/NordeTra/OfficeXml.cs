@@ -41,20 +41,20 @@ internal static class OfficeXml
         try
         {
             using var zip = ZipFile.Open(path, ZipArchiveMode.Create);
-            PdfTools.Add(zip, "[Content_Types].xml",
+            PdfTools.AddEntry(zip, "[Content_Types].xml",
                 "<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"yes\"?>" +
                 "<Types xmlns=\"http://schemas.openxmlformats.org/package/2006/content-types\">" +
                 "<Default Extension=\"rels\" ContentType=\"application/vnd.openxmlformats-package.relationships+xml\"/>" +
                 "<Default Extension=\"xml\" ContentType=\"application/xml\"/>" +
                 "<Override PartName=\"/word/document.xml\" ContentType=\"application/vnd.openxmlformats-officedocument.wordprocessingml.document.main+xml\"/>" +
                 "</Types>");
-            PdfTools.Add(zip, "_rels/.rels",
+            PdfTools.AddEntry(zip, "_rels/.rels",
                 "<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"yes\"?>" +
                 "<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\">" +
                 "<Relationship Id=\"rId1\" Type=\"http://schemas.openxmlformats.org/officeDocument/2006/relationships/officeDocument\" Target=\"word/document.xml\"/>" +
                 "</Relationships>");
             // Page A4 (en vingtièmes de point), marges de 2 cm.
-            PdfTools.Add(zip, "word/document.xml",
+            PdfTools.AddEntry(zip, "word/document.xml",
                 "<?xml version=\"1.0\" encoding=\"UTF-8\" standalone=\"yes\"?>" +
                 $"<w:document xmlns:w=\"{W}\"><w:body>{body}" +
                 "<w:sectPr><w:pgSz w:w=\"11906\" w:h=\"16838\"/>" +

@@ -93,12 +93,12 @@ namespace NordeTra
             if (name.Length == 0) name = Lx.T("pdf_default");
 
             var runs = new List<(string File, List<int> Pages)>();
-            foreach (var g in pages)
+            foreach (var page in pages)
             {
-                if (runs.Count > 0 && string.Equals(runs[^1].File, g.File, StringComparison.OrdinalIgnoreCase))
-                    runs[^1].Pages.Add(g.Page);
+                if (runs.Count > 0 && string.Equals(runs[^1].File, page.File, StringComparison.OrdinalIgnoreCase))
+                    runs[^1].Pages.Add(page.Page);
                 else
-                    runs.Add((g.File, new List<int> { g.Page }));
+                    runs.Add((page.File, new List<int> { page.Page }));
             }
 
             var bytesOf = new Dictionary<string, byte[]>(StringComparer.OrdinalIgnoreCase);
@@ -146,10 +146,10 @@ namespace NordeTra
             return OfficeXml.WriteDocx(paras, dir, name, false);
         }
 
-        internal static void Add(ZipArchive z, string n, string c)
+        internal static void AddEntry(ZipArchive zip, string entryName, string text)
         {
-            using var w = new StreamWriter(z.CreateEntry(n).Open(), new System.Text.UTF8Encoding(false));
-            w.Write(c);
+            using var w = new StreamWriter(zip.CreateEntry(entryName).Open(), new System.Text.UTF8Encoding(false));
+            w.Write(text);
         }
     }
 }
