@@ -230,11 +230,11 @@ return;
 }
 if(wheel is null)
 {
-OpenWheel(alt);
+OpenWheel(options);
 return;
 }
 if(wheel.Busy) return;
-bool wantOptions=alt&&optionItems!.Length>0;
+bool wantOptions=options&&optionItems!.Length>0;
 if(wantOptions!=isOptions)
 {
 isOptions=wantOptions;

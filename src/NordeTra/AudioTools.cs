@@ -63,7 +63,7 @@ internal static class AudioTools
             }
             long size = Encode(steps[i]);
             while (level == "target" && size > targetBytes && i < steps.Length - 1) size = Encode(steps[++i]);
-            if (size >= before) return new AudioCompressResult(null!, before, before, true, true);
+            if (size >= before) return new AudioCompressResult(null!, before, before, true, level != "target" || before <= targetBytes);
             string dest = Converter.UniquePath(outDir, Path.GetFileNameWithoutExtension(src) + "_compressed", ext);
             File.Move(tmp, dest);
             return new AudioCompressResult(dest, before, size, false, level != "target" || size <= targetBytes);

@@ -199,6 +199,7 @@ public partial class EditDialog : Window
             Load.Visibility = Visibility.Visible;
             return;
         }
+        waitingPreview = false;
 
         // Seek() refuses when the player is not ready and that can also make it
         // skip MediaOpened. Queue the seek; OnPlayerOpened applies it exactly once.

@@ -271,7 +271,12 @@ internal static class MetadataTools
     {
         var e = root.Element(name);
         if (value.Length == 0) { e?.Remove(); return; }
-        if (e is null) root.AddFirst(e = new XElement(name));
+        if (e is null)
+        {
+            e = new XElement(name);
+            if (root.Element(root.Name.Namespace + "title") is { } title && title.Name != name) title.AddAfterSelf(e);
+            else root.AddFirst(e);
+        }
         e.Value = value;
     }
 

@@ -188,7 +188,7 @@ internal static class PdfCompress
                 meets = size <= target;
             }
             if (size >= original)
-                return new PdfCompressResult(null, original, original, true, true);
+                return new PdfCompressResult(null, original, original, true, mode != "target" || original <= target);
             string outPath = Converter.UniquePath(dir, Path.GetFileNameWithoutExtension(src) + "_compressed", "pdf");
             File.Move(tmp, outPath);
             return new PdfCompressResult(outPath, original, size, false, meets);

@@ -55,6 +55,11 @@ public class MediaTests
         var (r, log) = Run(s, "tool:acompress-target-40000", mp3);
         Assert.True(new FileInfo(r.Outputs.Single()).Length <= 40000);
         Assert.DoesNotContain(log, l => l.Kind != "result");
+
+        // Aucun palier ne gagne sur un MP3 à 8 kbit/s : l’original est gardé, et il dépasse la cible.
+        string thin = TestEnv.Ffmpeg(Path.Combine(TestEnv.Dir(), "thin.mp3"), "-f", "lavfi", "-i", "sine=duration=4", "-ar", "8000", "-b:a", "8k");
+        var kept = AudioTools.Compress(thin, "target", 1000, s.OutputFolder, _ => { });
+        Assert.Equal((true, false), (kept.Skipped, kept.Reached));
     }
 
     [Fact]

@@ -90,8 +90,9 @@ public class MetadataTests
         var info = MetadataTools.Read(src);
         Assert.Equal((MetaKind.Svg, "Logo"), (info.Kind, info.Fields.Title));
 
-        var edited = MetadataTools.Read(MetadataTools.Apply(src, new MetaFields { Title = "Marque", Description = "Bleu" }, s)).Fields;
-        Assert.Equal(("Marque", "Bleu"), (edited.Title, edited.Description));
+        var edited = MetadataTools.Read(MetadataTools.Apply(src, new MetaFields { Title = "Marque", Description = "Bleu" }, s));
+        Assert.Equal(("Marque", "Bleu"), (edited.Fields.Title, edited.Fields.Description));
+        Assert.Equal(["title", "desc"], edited.Entries.Select(e => e.Name));   // <title> reste le premier enfant
         Assert.Empty(MetadataTools.Read(MetadataTools.Apply(src, null, s)).Entries);
     }
 

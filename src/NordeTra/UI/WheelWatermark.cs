@@ -15,7 +15,9 @@ public sealed class WheelWatermark : FrameworkElement
     public WheelWatermark()
     {
         IsHitTestVisible = false;
-        Theme.Changed += OnThemeChanged;
+        // Follows the theme while in the visual tree; redrawn when it comes back.
+        Loaded += (_, _) => { Theme.Changed += OnThemeChanged; InvalidateVisual(); };
+        Unloaded += (_, _) => Theme.Changed -= OnThemeChanged;
     }
 
     protected override void OnRender(DrawingContext dc)

@@ -123,8 +123,14 @@ public sealed class WheelWindow : Window
     protected override void OnClosed(EventArgs e)
     {
         base.OnClosed(e);
-        foreach (var s in sessions.Values) s.Dispose();
-        sessions.Clear();
+        // los jobs de prefetch pueden seguir corriendo: las sesiones se liberan cuando terminan todos.
+        Task[] pending;
+        lock (jobs) pending = [.. jobs.Values];
+        Task.WhenAll(pending).ContinueWith(_ =>
+        {
+            foreach (var s in sessions.Values) s.Dispose();
+            sessions.Clear();
+        }, TaskScheduler.Default);
     }
 
     string CenterLabel => currentLabel;
